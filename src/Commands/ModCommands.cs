@@ -11,6 +11,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Reflection;
 using HarmonyLib;
 using Runeskald.Compat;
@@ -20,43 +21,149 @@ using Runeskald.Pure;
 
 namespace Runeskald.Commands
 {
+    /// <summary>Where a command runs. Client commands run on the console the player typed into;
+    /// server commands are sent to the host (locally for singleplayer) and answered.</summary>
+    public enum CommandTarget
+    {
+        Client,
+        Server,
+    }
+
+
+    /// <summary>
+    /// One console command. Register with ModCommands.Add.
+    /// </summary>
+    public sealed class CommandDef
+    {
+        /// <summary>
+        /// Must be non-empty and contain no space; stored lowercased, so names that differ only by
+        /// case collide.
+        /// </summary>
+        public string Name;
+        public string Description = "";
+        /// <summary>
+        /// Checked where the command is typed and, for server commands, again on the host.
+        /// </summary>
+        public CommandAccess Access;
+        public CommandTarget Target;
+        /// <summary>
+        /// Exceptions from Run are caught by Execute, logged and sent back as a reply line.
+        /// </summary>
+        public Action<CommandContext> Run;
+
+        // Tab completion options for the console. Exceptions are
+        // swallowed there.
+        public Func<List<string>> Options;
+
+        // Hidden from the console's command list; still executes.
+        public bool Secret;
+    }
+
+
+    /// <summary>One call of a command, with its arguments split as
+    /// CommandLine splits them.</summary>
+    public sealed class CommandContext
+    {
+        /// <summary>
+        /// May be null, in which case Reply discards every line.
+        /// </summary>
+        readonly Action<string> _reply;
+
+        public readonly string Name;
+        public readonly string[] Args;
+        public readonly string ArgsAll;
+        public readonly NetPeer Sender;
+        /// <summary>
+        /// On the host this is the sender's own admin flag; for local runs it is the value
+        /// RunFromTerminal computed.
+        /// </summary>
+        public readonly bool IsAdmin;
+
+        internal CommandContext(string name, string argsAll, NetPeer sender,
+            bool isAdmin, Action<string> reply)
+        {
+            Name = name;
+            ArgsAll = argsAll ?? "";
+            Args = CommandLine.Split(ArgsAll);
+            Sender = sender;
+            IsAdmin = isAdmin;
+            _reply = reply;
+        }
+
+
+        /// <summary>Reply lines; they arrive after the server finishes.</summary>
+        public void Reply(string text)
+        {
+            if (_reply != null && text != null)
+                _reply(text);
+        }
+
+        public int Count { get { return Args.Length; } }
+
+        /// <summary>
+        /// Any out-of-range index, negative ones included, returns fallback.
+        /// </summary>
+        public string Arg(int index, string fallback = "")
+        {
+            return index < 0 || index >= Args.Length ? fallback : Args[index];
+        }
+
+        public int ArgInt(int index, int fallback)
+        {
+            int value;
+            // Invariant-culture parse; "-5" gives -5, while a missing argument or "abc" gives
+            // fallback.
+            return int.TryParse(Arg(index), NumberStyles.Integer,
+                CultureInfo.InvariantCulture, out value) ? value : fallback;
+        }
+
+        public float ArgFloat(int index, float fallback)
+        {
+            float value;
+            // Commas become dots before parsing, so "2,5" reads as 2.5 in any locale, and "1,000"
+            // reads as 1.
+            return float.TryParse(Arg(index).Replace(',', '.'), NumberStyles.Float,
+                CultureInfo.InvariantCulture, out value) ? value : fallback;
+        }
+    }
+
+
     /// <summary>
     /// Console commands a mod adds with no plugin code: they are typed in the game's console
     /// and, when their <see cref="CommandTarget"/> is the server, run there and get the answer
     /// printed back. Registered commands join the game's own <c>help</c> list, its completion,
     /// and the history, because they are the same commands.
     /// </summary>
-    public static class ModCommands
+    public static partial class ModCommands
     {
+        const string ChannelName = "runeskald/command";
         /// <summary>
-        /// One channel for every command, with the name in the message.
+        /// Caps reply lines both when the host collects them and when the client reads the count.
         /// </summary>
-        private const string ChannelName = "runeskald/command";
-        /// <summary>
-        /// Caps the lines the server collects for one reply. The client rejects a reply that claims
-        /// more.
-        /// </summary>
-        private const int MaxReplyLines = 200;
+        const int MaxReplyLines = 200;
 
-        private static Channel _channel;
+        static Channel _channel;
         /// <summary>
-        /// Keyed by lowercased name with a case-insensitive comparer; it holds queued commands as
-        /// well as created ones.
+        /// Takes the result of Patches.Apply; while false, Add refuses every command.
         /// </summary>
-        private static readonly Dictionary<string, CommandDef> Defs = new Dictionary<string, CommandDef>(StringComparer.OrdinalIgnoreCase);
+        static bool _active;
 
         /// <summary>
-        /// Registered while the game's own table was not yet built, so they can be added
-        /// after it.
+        /// Keys are lowercased names; the comparer also ignores case on lookup.
         /// </summary>
-        private static readonly List<string> Pending = new List<string>();
-        private static FieldInfo _terminalInitialized;
-        private static FieldInfo _commandsField;
+        static readonly Dictionary<string, CommandDef> Defs = new Dictionary<string, CommandDef>(
+            StringComparer.OrdinalIgnoreCase);
+
+        // Names waiting for the game's command table.
+        static readonly List<string> Pending = new List<string>();
+
         /// <summary>
-        /// Stays false until Init runs and Patches.Apply reports success; while it is false, Add
-        /// refuses every command.
+        /// Both are read by reflection; a missing field makes GameTableReady false and VanillaHas
+        /// false.
         /// </summary>
-        private static bool _active;
+        static FieldInfo _terminalInitialized;
+        static FieldInfo _commandsField;
+
 
         /// <summary>
         /// Must run before Add. It also gives OnServerCommand its channel and fills the reflected
@@ -64,34 +171,55 @@ namespace Runeskald.Commands
         /// </summary>
         internal static void Init()
         {
+            // Requests and replies travel both ways on this channel, each up to 1 << 18 bytes (256
+            // KiB).
             _channel = RuneNet.RegisterRequests(ChannelName, OnServerCommand,
-                new ChannelOptions { Direction = ChannelDirection.Both, MaxMessageBytes = 262144 });
+                new ChannelOptions { Direction = ChannelDirection.Both, MaxMessageBytes = 1 << 18 });
+
+            MethodInfo addString = null;
+
+            var members = new List<MemberInfoCheck>
+            {
+                MemberInfoCheck.Method(typeof(Terminal), "AddString", new Type[] { typeof(string) },
+                    out addString),
+                MemberInfoCheck.Field(typeof(Terminal), "m_terminalInitialized",
+                    out _terminalInitialized),
+                MemberInfoCheck.Field(typeof(Terminal), "commands", out _commandsField),
+            };
 
             var specs = new List<PatchSpec>
             {
-                PatchSpec.Of(typeof(Terminal), "InitTerminal", Type.EmptyTypes, PatchKind.Postfix, typeof(ModCommands), nameof(InitTerminalPostfix), 400),
+                PatchSpec.Of(typeof(Terminal), "InitTerminal", Type.EmptyTypes,
+                    PatchKind.Postfix, typeof(ModCommands), "InitTerminalPostfix",
+                    priority: 400)
             };
-            var checks = new List<MemberInfoCheck>
-            {
-                MemberInfoCheck.Method(typeof(Terminal), "AddString", new[] { typeof(string) }, out _),
-                MemberInfoCheck.Field(typeof(Terminal), "m_terminalInitialized", out _terminalInitialized),
-                MemberInfoCheck.Field(typeof(Terminal), "commands", out _commandsField),
-            };
-            _active = Patches.Apply("Commands", specs, checks);
+
+            // Patches.Apply also receives the three member checks.
+            _active = Patches.Apply("Commands", specs, members);
         }
 
+
         /// <summary>
-        /// Adds a console command. Before the game has built its console it is queued and
-        /// added when InitTerminal ends. Returns false if the name is already taken,
-        /// or if the Commands module did not start; the reason goes to the log.
+        /// Register a command. Normally to be called from the mod's own
+        /// Awake; until the game builds its own command table, the
+        /// command is held back and added with it, here or a bit later.
+        /// Returns false when the owner must pick another name (taken by
+        /// a command of another mod, by a game command, or the module is
+        /// off).
         /// </summary>
         public static bool Add(CommandDef def)
         {
-            // Names with spaces are rejected because the console splits what is typed on spaces.
-            if (def == null) throw new ArgumentNullException(nameof(def));
+            if (def == null)
+                throw new ArgumentNullException("def");
+            // Caller errors throw: "give item" throws, while "Heal" is accepted and stored as
+            // "heal".
             if (string.IsNullOrEmpty(def.Name) || def.Name.IndexOf(' ') >= 0)
                 throw new ArgumentException("A command needs a name without spaces");
-            if (def.Run == null) throw new ArgumentException("Command '" + def.Name + "' has no Run");
+            if (def.Run == null)
+                throw new ArgumentException("Command '" + def.Name + "' has no Run");
+
+            // The whole command process is dead with the module; saying so
+            // beats accepting the command and never running it.
             if (!_active)
             {
                 Log.Error("Command '" + def.Name + "' not added: the Commands module is off.");
@@ -99,204 +227,277 @@ namespace Runeskald.Commands
             }
 
             string key = def.Name.ToLowerInvariant();
-            // Admit decides from three things: whether another mod already holds the name, whether
-            // the game table exists, and whether the game owns the name.
-            switch (CommandAdmissionRules.Admit(key, Defs.ContainsKey(key), GameTableReady, VanillaHas))
+
+            // Admit decides from the key, whether this library already holds it, whether the game
+            // table is built and the game's own lookup; each outcome is handled below.
+            switch (CommandAdmissionRules.Admit(key, Defs.ContainsKey(key), GameTableReady,
+                        VanillaHas))
             {
                 case CommandAdmission.RefusedDuplicate:
-                    Log.Error("Command '" + key + "' is already registered by another mod; " + Owner() + " must pick another name.");
+                    Log.Error("Command '" + key + "' is already registered by another mod; " +
+                        Owner() + " must pick another name.");
                     return false;
+
                 case CommandAdmission.RefusedGame:
-                    Log.Error("Command '" + key + "' is a game command; " + Owner() + " must pick another name.");
+                    Log.Error("Command '" + key + "' is a game command; " + Owner() +
+                        " must pick another name.");
                     return false;
-                // The name is stored in Defs at once, so a second mod asking before the game table
-                // exists is refused as a duplicate.
+
                 case CommandAdmission.Queued:
+                    // Registered here; the game's table arrives later and
+                    // InitTerminalPostfix adds the command then.
                     Defs[key] = def;
                     Pending.Add(key);
                     return true;
+
+                // With the table ready, the game command is created first, and the definition is
+                // kept only if that worked.
                 default:
-                    // Defs is written only after the game command exists, so a failed creation
-                    // leaves no entry.
-                    if (!CreateInGame(key, def)) return false;
+                    if (!CreateInGame(key, def))
+                        return false;
                     Defs[key] = def;
                     return true;
             }
         }
 
-        /// <summary>True once the game's command set exists, so additions go on top of it.</summary>
-        private static bool GameTableReady
+        /// <summary>
+        /// Any reflection failure reads as not ready, which queues the command instead of losing
+        /// it.
+        /// </summary>
+        static bool GameTableReady
         {
             get
             {
-                // Any reflection failure counts as not ready, which sends new commands to the
-                // queue.
-                try { return _terminalInitialized != null && (bool)_terminalInitialized.GetValue(null); }
+                try
+                {
+                    return _terminalInitialized != null &&
+                        (bool)_terminalInitialized.GetValue(null);
+                }
                 catch (Exception) { return false; }
             }
         }
 
-        /// <summary>
-        /// Adds the queued commands after the game has built its own table. The list is copied and
-        /// cleared first, so a later InitTerminal call finds nothing left and no name is created
-        /// twice.
-        /// </summary>
-        private static void InitTerminalPostfix()
+
+        // Adds the held-back commands once the game's table is built.
+        static void InitTerminalPostfix()
         {
-            if (Pending.Count == 0) return;
-            List<string> pending = new List<string>(Pending);
+            if (Pending.Count == 0)
+                return;
+
+            // Pending is emptied before the loop, so a later InitTerminal call does not add the
+            // same names again.
+            var names = new List<string>(Pending);
             Pending.Clear();
-            foreach (string name in pending)
+
+            foreach (var name in names)
             {
                 CommandDef def;
-                if (!Defs.TryGetValue(name, out def)) continue;
-                // Checked again because the game table did not exist when Add queued the name.
+                if (!Defs.TryGetValue(name, out def))
+                    continue;
+
+                // A queued name can only be checked against the game's table now, so a clash drops
+                // it from Defs here.
                 if (VanillaHas(name))
                 {
+                    // A game command; refuse it out loud.
                     Defs.Remove(name);
-                    Log.Error("Command '" + name + "' is a game command; the mod's command was not added. Pick another name.");
+                    Log.Error("Command '" + name + "' is a game command; the mod's command " +
+                        "was not added. Pick another name.");
                     continue;
                 }
-                if (!CreateInGame(name, def)) Defs.Remove(name);
+
+                if (!CreateInGame(name, def))
+                    Defs.Remove(name);
             }
         }
 
-        private static bool CreateInGame(string name, CommandDef def)
+        /// <summary>Adds the command to the game's console; false with
+        /// the reason logged.</summary>
+        static bool CreateInGame(string name, CommandDef def)
         {
             try
             {
-                Terminal.ConsoleOptionsFetcher optionsFetcher = null;
+                // Wraps Options so that a throwing fetcher, or one that returns null, gives the
+                // console an empty list.
+                Terminal.ConsoleOptionsFetcher options = null;
                 if (def.Options != null)
                 {
-                    Func<List<string>> options = def.Options;
-                    // Wraps the mod's option source so the game receives an empty list instead of
-                    // null or an exception.
-                    optionsFetcher = delegate
+                    var fetch = def.Options;
+                    options = delegate
                     {
-                        try { return options() ?? new List<string>(); }
+                        try { return fetch() ?? new List<string>(); }
                         catch (Exception) { return new List<string>(); }
                     };
                 }
 
-                // The created object is not stored here. The delegate captures def, so every run
-                // uses the definition given to Add.
-                new Terminal.ConsoleCommand(name, def.Description ?? "", delegate (Terminal.ConsoleEventArgs args)
-                {
-                    RunFromTerminal(def, args);
-                }, false, def.Target == CommandTarget.Server, false, def.Secret, true, false,
-                   optionsFetcher, optionsFetcher != null, false, false);
+                // Only construction is needed here; the object is not kept. Secret and the
+                // presence of Options are passed through, and the other flags are fixed.
+                new Terminal.ConsoleCommand(name, def.Description ?? "",
+                    delegate(Terminal.ConsoleEventArgs args) { RunFromTerminal(def, args); },
+                    false,
+                    def.Target == CommandTarget.Server,
+                    false,
+                    def.Secret,
+                    true,
+                    false,
+                    options,
+                    options != null,
+                    false,
+                    false);
+
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception e)
             {
-                Log.Error("Command '" + name + "' could not be added to the game console: " + ex.Message);
+                Log.Error("Command '" + name + "' could not be added to the game " +
+                    "console: " + e.Message);
                 return false;
             }
         }
 
-        internal static int Count => Defs.Count;
 
-        /// <summary>
-        /// Whether the game's command set already holds this name. Writes nothing.
-        /// </summary>
-        private static bool VanillaHas(string name)
+        internal static int Count { get { return Defs.Count; } }
+
+        /// <summary>Whether the game's own command list has a command of this name.</summary>
+        static bool VanillaHas(string name)
         {
-            // Null when the field was not found or does not hold an IDictionary; both cases count
-            // as the game not having the name.
-            IDictionary commands = _commandsField != null ? _commandsField.GetValue(null) as IDictionary : null;
-            return commands != null && commands.Contains(name);
+            // Reads the game's static commands table as a non-generic IDictionary; when the field
+            // is missing or of another type, no name counts as a game command.
+            var table = _commandsField != null ?
+                _commandsField.GetValue(null) as System.Collections.IDictionary : null;
+
+            return table != null && table.Contains(name);
         }
 
-        /// <summary>Names the mod that asked: the first assembly on the stack that is not this one.</summary>
-        private static string Owner()
+
+        /// <summary>The mod assembly behind the owner's call, for the refusal messages.</summary>
+        static string Owner()
         {
-            // Example: when a mod's plugin calls Add, the first frame outside this assembly is the
-            // plugin's method, so its assembly name is returned. Frames without a method are
-            // skipped.
-            StackTrace trace = new StackTrace();
-            foreach (StackFrame frame in trace.GetFrames() ?? new StackFrame[0])
+            // Walks the stack from the innermost frame and returns the first assembly that is not
+            // this library's; when every frame is ours, the text is "the mod".
+            var frames = new System.Diagnostics.StackTrace().GetFrames() ?? new System.Diagnostics.StackFrame[0];
+
+            foreach (var frame in frames)
             {
-                Type t = frame.GetMethod() != null ? frame.GetMethod().DeclaringType : null;
-                if (t != null && t.Assembly != typeof(ModCommands).Assembly) return t.Assembly.GetName().Name;
+                var type = frame.GetMethod() != null ? frame.GetMethod().DeclaringType : null;
+
+                if (type != null && type.Assembly != typeof(ModCommands).Assembly)
+                    return type.Assembly.GetName().Name;
             }
+
             return "the mod";
         }
 
-        private static void RunFromTerminal(CommandDef def, Terminal.ConsoleEventArgs args)
-        {
-            Terminal terminal = args.Context;
-            Action<string> print = delegate (string text)
-            {
-                if (terminal != null) terminal.AddString(text);
-            };
-            string argsAll = args.ArgsAll ?? "";
 
-            // A server command typed on a client is forwarded. The admin test here is only a local
-            // shortcut; OnServerCommand checks again using the server's own view of the peer.
+        // ---- Running ----
+
+        static void RunFromTerminal(CommandDef def, Terminal.ConsoleEventArgs args)
+        {
+            // Output goes back to the terminal the player typed into; with a null terminal it is
+            // dropped.
+            var terminal = args.Context;
+            Action<string> print = delegate(string text)
+            {
+                if (terminal != null)
+                    terminal.AddString(text);
+            };
+
+            string all = args.ArgsAll ?? "";
+
+            // Server commands go where the session is. On a client the
+            // answer comes back on our channel; no reply in time is
+            // printed too.
             if (def.Target == CommandTarget.Server && Session.IsClient)
             {
+                // Server commands on a connected client take this branch; a host or a session with
+                // no connection runs them locally below.
                 if (RuneNet.ServerPeer == null)
                 {
                     print("Not connected to a server.");
                     return;
                 }
-                // Only a definite Absent stops the request; any other state still sends it.
-                if (ModCompat.ServerHas("dalsalix.runeskald") == ServerModState.Absent)
+
+                // Proven mod absence: say so instead of sending it.
+                if (Compat.ModCompat.ServerHas(KernelVersion.Guid) ==
+                        Compat.ServerModState.Absent)
                 {
-                    print("The server does not have Runeskald, so '" + def.Name + "' cannot run there.");
+                    // Only a proven Absent stops the send; while the verdict is Unknown the
+                    // request still goes out and may end in the timeout message.
+                    print("The server does not have Runeskald, so '" + def.Name +
+                        "' cannot run there.");
                     return;
                 }
-                if (def.Access == CommandAccess.AdminOnly && !Session.LocalIsAdmin)
+
+                // This check only saves a round trip; the host checks Access again against its own
+                // view of the sender.
+                bool adminNow = Session.LocalIsAdmin;
+                if (def.Access == CommandAccess.AdminOnly && !adminNow)
                 {
                     print("'" + def.Name + "' is for admins only.");
                     return;
                 }
 
-                // Request layout: lowercased name, then the raw argument text. OnServerCommand
-                // reads them in the same order.
-                ZPackage request = new ZPackage();
+                var request = new ZPackage();
+                // The lowercased name matches the Defs key on the host.
                 request.Write(def.Name.ToLowerInvariant());
-                request.Write(argsAll);
-                // The third argument is the failure callback, used when no answer comes within the
-                // 15 given to the request.
-                _channel.RequestFromServer(request, delegate (NetPeer from, ZPackage reply) { PrintReply(reply, print); },
-                    delegate { print("No answer from the server for '" + def.Name + "'."); }, 15f);
+                request.Write(all);
+
+                // Reply lines are printed from the answer; after the 15f timeout without one, a
+                // no-answer line is printed instead.
+                _channel.RequestFromServer(request,
+                    delegate(NetPeer from, ZPackage reply) { PrintReply(reply, print); },
+                    delegate { print("No answer from the server for '" + def.Name + "'."); },
+                    timeout: 15f);
+
                 return;
             }
 
-            // With no active session, for example an offline console, the local user counts as
-            // admin.
-            bool localIsAdmin = Session.LocalIsAdmin || !Session.IsActive;
-            if (!CommandRules.Allowed(def.Access, localIsAdmin))
+            // Local: the singleplayer host, or a client command.
+            bool local = Session.LocalIsAdmin || !Session.IsActive;
+
+            // local is true for an admin in an active session, or whenever no session is active;
+            // it serves both as the access check and as the IsAdmin flag the command sees.
+            if (!CommandRules.Allowed(def.Access, local))
             {
                 print("'" + def.Name + "' is for admins only.");
                 return;
             }
-            // A server command run here, on a host or offline, gets the local peer as its sender;
-            // a local command gets null.
-            Execute(def, argsAll, def.Target == CommandTarget.Server ? RuneNet.LocalPeer : null, localIsAdmin, print);
+
+            // Only a server command run locally gets the local peer as Sender; client commands see
+            // a null Sender.
+            var sender = def.Target == CommandTarget.Server ? RuneNet.LocalPeer : null;
+            Execute(def, all, sender, local, print);
         }
+
 
         /// <summary>
         /// Returns null for a malformed request or when this side is not the server. Reply layout:
         /// a line count, then each line cut to 2000 characters.
         /// </summary>
-        private static ZPackage OnServerCommand(NetPeer from, ZPackage request)
+        static ZPackage OnServerCommand(NetPeer from, ZPackage request)
         {
-            List<string> lines = new List<string>();
-            string name, argsAll;
+            var lines = new List<string>();
+            string name, rest;
+
             try
             {
+                // A request that cannot be read returns null instead of an answer.
                 name = request.ReadString();
-                argsAll = request.ReadString();
+                rest = request.ReadString();
             }
-            catch (Exception) { return null; }
+            catch (Exception)
+            {
+                return null;
+            }
 
-            if (!Session.IsServer) return null;
+            // Only the host runs server commands; any other receiver returns null.
+            if (!Session.IsServer)
+                return null;
 
             CommandDef def;
-            // Unknown names and client-side commands get the same answer, so a client cannot run a
-            // local command on the server.
+
+            // Client-target commands cannot be reached from remote peers, and a null name is
+            // looked up as empty and reported as unknown.
             if (!Defs.TryGetValue(name ?? "", out def) || def.Target != CommandTarget.Server)
             {
                 lines.Add("The server has no command '" + name + "'.");
@@ -308,112 +509,70 @@ namespace Runeskald.Commands
             }
             else
             {
-                Log.Info(from + " ran server command: " + name + " " + argsAll);
-                // Lines past the cap are dropped, which keeps the count within what PrintReply
-                // accepts.
-                Execute(def, argsAll, from, from.IsAdmin, delegate (string text) { if (lines.Count < MaxReplyLines) lines.Add(text); });
+                Log.Info(from + " ran server command: " + name + " " + rest);
+                // Lines past MaxReplyLines are silently dropped, so at most 200 lines are sent
+                // back.
+                Execute(def, rest, from, from.IsAdmin,
+                    delegate(string text)
+                    {
+                        if (lines.Count < MaxReplyLines)
+                            lines.Add(text);
+                    });
             }
 
-            ZPackage reply = new ZPackage();
-            reply.Write(lines.Count);
-            foreach (string line in lines) reply.Write(line.Length > 2000 ? line.Substring(0, 2000) : line);
-            return reply;
+            var answer = new ZPackage();
+            // Answer layout: the line count, then each line cut to 2000 characters; PrintReply
+            // reads it back in the same order.
+            answer.Write(lines.Count);
+            foreach (var line in lines)
+                answer.Write(line.Length > 2000 ? line.Substring(0, 2000) : line);
+
+            return answer;
         }
+
 
         /// <summary>
         /// A count outside 0 to MaxReplyLines drops the whole reply without a message. A read error
         /// partway through prints an error after the lines already shown.
         /// </summary>
-        private static void PrintReply(ZPackage reply, Action<string> print)
+        static void PrintReply(ZPackage reply, Action<string> print)
         {
             try
             {
                 int count = reply.ReadInt();
-                if (count < 0 || count > MaxReplyLines) return;
-                for (int i = 0; i < count; i++) print(reply.ReadString());
+                // A count outside 0 to 200 prints nothing, and no error line either.
+                if (count < 0 || count > MaxReplyLines)
+                    return;
+                for (int i = 0; i < count; i++)
+                    print(reply.ReadString());
             }
-            catch (Exception) { print("The server's answer could not be read."); }
-        }
-
-        private static void Execute(CommandDef def, string argsAll, NetPeer sender, bool admin, Action<string> reply)
-        {
-            // The context always carries the lowercased name, whatever casing the definition used.
-            var ctx = new CommandContext(def.Name.ToLowerInvariant(), argsAll, sender, admin, reply);
-            try { def.Run(ctx); }
-            catch (Exception ex)
+            catch (Exception)
             {
-                Log.Error("Command '" + def.Name + "' failed: " + ex);
-                reply("'" + def.Name + "' failed: " + ex.Message);
+                // A short or malformed answer prints whatever lines were read before the failure,
+                // then this line.
+                print("The server's answer could not be read.");
             }
         }
-    }
 
-    /// <summary>
-    /// Name must be non-empty and contain no spaces, and Run must be set, or Add throws. Options
-    /// feeds the console's completion list.
-    /// </summary>
-    public sealed class CommandDef
-    {
-        public string Name;
-        public string Description = "";
-        public CommandAccess Access;
-        public CommandTarget Target;
-        public Action<CommandContext> Run;
-        public Func<List<string>> Options;
-        public bool Secret;
-    }
 
-    public sealed class CommandContext
-    {
-        public readonly string Name;
-        public readonly string[] Args;
-        public readonly string ArgsAll;
-        public readonly NetPeer Sender;
-        public readonly bool IsAdmin;
-
-        private readonly Action<string> _reply;
-
-        internal CommandContext(string name, string argsAll, NetPeer sender, bool isAdmin, Action<string> reply)
+        static void Execute(CommandDef def, string argsAll, NetPeer sender, bool admin,
+            Action<string> reply)
         {
-            Name = name;
-            ArgsAll = argsAll ?? "";
-            // ArgsAll is never null, so Args always exists and Count is at least zero.
-            Args = CommandLine.Split(ArgsAll);
-            Sender = sender;
-            IsAdmin = isAdmin;
-            _reply = reply;
-        }
+            // The context name is lowercased, so Run sees "heal" even when the command was
+            // registered as "Heal".
+            var context = new CommandContext(def.Name.ToLowerInvariant(), argsAll,
+                sender, admin, reply);
 
-        /// <summary>Sends a line back: to the game console locally, or to the asking client over the server.</summary>
-        public void Reply(string text)
-        {
-            // Null text and a missing reply target are both ignored.
-            if (_reply != null && text != null) _reply(text);
-        }
-
-        public int Count => Args.Length;
-
-        public string Arg(int index, string fallback = "")
-        {
-            // A negative or too-large index gives the fallback instead of throwing.
-            return index >= 0 && index < Args.Length ? Args[index] : fallback;
-        }
-
-        public int ArgInt(int index, int fallback)
-        {
-            int value;
-            // Parsed with the invariant culture; for example, "12" gives 12 and "abc" gives the
-            // fallback.
-            return int.TryParse(Arg(index), System.Globalization.NumberStyles.Integer,
-                System.Globalization.CultureInfo.InvariantCulture, out value) ? value : fallback;
-        }
-
-        public float ArgFloat(int index, float fallback)
-        {
-            float value;
-            // Commas become dots first, so both "1,5" and "1.5" give 1.5.
-            return float.TryParse(Arg(index).Replace(',', '.'), System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.InvariantCulture, out value) ? value : fallback;
+            try
+            {
+                def.Run(context);
+            }
+            catch (Exception e)
+            {
+                // The full exception goes to the log; the player only gets its message.
+                Log.Error("Command '" + def.Name + "' failed: " + e);
+                reply("'" + def.Name + "' failed: " + e.Message);
+            }
         }
     }
 }

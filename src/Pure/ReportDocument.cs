@@ -86,14 +86,14 @@ internal sealed class ReportDocument
         // given budget - 1 bytes so that its break still fits.
         if (kept == 0 && lines.Length > 0)
         {
-            string first = ReportText.FitUtf8(lines[0], budget - 1);
+            string first = Utf8.Cut(lines[0], budget - 1);
             head.Append(first).Append('\n');
             kept = 1;
         }
         head.Append("... cut: ").Append(lines.Length - kept).Append(" more lines\n");
         // Fitted to maxBytes once more, for a maxBytes so small that the 48 bytes set aside for
         // the cut line were not there.
-        return ReportText.FitUtf8(head.ToString(), maxBytes);
+        return Utf8.Cut(head.ToString(), maxBytes);
     }
 
     private readonly List<string> _lines = new List<string>();
