@@ -22,3 +22,9 @@ namespace Runeskald.Pure
     }
     }
 }
+
+namespace Runeskald.Pure
+{
+    /// <summary>What registration does with a command name.</summary>
+    public enum CommandAdmission { Accept, Queued, RefusedDuplicate, RefusedGame }
+}

@@ -15,3 +15,9 @@ namespace Runeskald.Pure
     }
     }
 }
+
+namespace Runeskald.Pure
+{
+    /// <summary>Who may run a command.</summary>
+    public enum CommandAccess { Anyone, AdminOnly }
+}

@@ -51,3 +51,9 @@ namespace Runeskald.Pure
     }
     }
 }
+
+namespace Runeskald.Pure
+{
+    /// <summary>What kind of game session this process is in; None outside one.</summary>
+    public enum SessionKind { None, SinglePlayer, Host, Client, DedicatedServer }
+}

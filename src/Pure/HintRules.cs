@@ -55,3 +55,9 @@ namespace Runeskald.Pure
         }
     }
 }
+
+namespace Runeskald.Pure
+{
+    /// <summary>What a key hint is shown for: an item, a build piece, or a mod's own condition.</summary>
+    internal enum HintKind { Item, Piece, Condition }
+}

@@ -90,3 +90,9 @@ namespace Runeskald.Pure
         }
     }
 }
+
+namespace Runeskald.Pure
+{
+    /// <summary>Where a key capture stands after a snapshot of the held keys.</summary>
+    internal enum CaptureResult { Waiting, Done, Cancelled, Cleared }
+}

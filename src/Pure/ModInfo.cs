@@ -165,3 +165,12 @@ namespace Runeskald.Pure
     }
     }
 }
+
+namespace Runeskald.Pure
+{
+    /// <summary>Which side must have a mod for the two to pair.</summary>
+    public enum ModRequirement { Required, ClientMustHave, ServerMustHave, VersionCheckOnly, NotChecked }
+
+    /// <summary>How much of two versions must agree; ordered strictest first (see Compatibility.Stricter).</summary>
+    public enum VersionMatch { Exact, Minor, Major }
+}

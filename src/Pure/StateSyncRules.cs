@@ -165,3 +165,12 @@ namespace Runeskald.Pure
         public override StateMessageKind Kind { get { return StateMessageKind.Delta; } }
     }
 }
+
+namespace Runeskald.Pure
+{
+    /// <summary>How a state change was taken.</summary>
+    internal enum StateResult { Applied, Refused, TooLarge }
+
+    /// <summary>The kinds of state message.</summary>
+    internal enum StateMessageKind { Subscribe, Snapshot, Delta }
+}

@@ -465,3 +465,29 @@ namespace Runeskald.Pure
         }
     }
 }
+
+namespace Runeskald.Pure
+{
+    /// <summary>One text read from a translation file; Language is null where the file does not name it.</summary>
+    internal sealed class TranslationEntry
+    {
+        internal string Language;
+        internal string Key;
+        internal string Text;
+        internal int Line;
+    }
+
+    /// <summary>What a reader found in one file: its texts, and the lines it could not use.</summary>
+    internal sealed class TranslationFile
+    {
+        internal readonly List<TranslationEntry> Words = new List<TranslationEntry>();
+        internal readonly List<string> Problems = new List<string>();
+
+        internal void Add(string language, string key, string text, int line)
+        {
+            Words.Add(new TranslationEntry { Language = language, Key = key, Text = text, Line = line });
+        }
+
+        internal void Problem(int line, string message) { Problems.Add("line " + line + ": " + message); }
+    }
+}

@@ -594,3 +594,16 @@ namespace Runeskald.Pure
         }
     }
 }
+
+namespace Runeskald.Pure
+{
+    /// <summary>Switches carried in a frame header, one bit each.</summary>
+    [Flags]
+    public enum FrameFlags : byte { None = 0, Compressed = 1, Request = 2, Response = 4 }
+
+    /// <summary>Where a fragment left its message.</summary>
+    public enum AcceptStatus { Incomplete, Complete, Rejected }
+
+    /// <summary>Looks at a message before its bytes are kept: null to keep it, else the reason it is turned away.</summary>
+    public delegate string MessageAdmission(int channel, FrameFlags flags, int sentLength, int originalLength);
+}

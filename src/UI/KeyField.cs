@@ -184,12 +184,12 @@ public sealed class KeyField : MonoBehaviour {
       Stop();
       return;
     }
-    // Take ends the capture and writes the binding once Feed returns anything but Pending.
+    // Take ends the capture and writes the binding once Feed returns anything but Waiting.
     Take(_capture.Feed(Held(_pad != null)));
   }
 
   private void Take(CaptureResult result) {
-    if (result == CaptureResult.Pending) return;
+    if (result == CaptureResult.Waiting) return;
     // Kept because Stop sets _capture to null.
     var finished = _capture;
     Stop();
