@@ -12,6 +12,7 @@ using BepInEx.Logging;
 using HarmonyLib;
 using Runeskald.Compat;
 using Runeskald.Core;
+using Patches = Runeskald.Core.Patches;
 using Runeskald.Net;
 using Runeskald.Pure;
 using Runeskald.Sync;

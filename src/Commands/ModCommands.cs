@@ -16,6 +16,7 @@ using System.Reflection;
 using HarmonyLib;
 using Runeskald.Compat;
 using Runeskald.Core;
+using Patches = Runeskald.Core.Patches;
 using Runeskald.Net;
 using Runeskald.Pure;
 
@@ -418,7 +419,7 @@ namespace Runeskald.Commands
                 }
 
                 // Proven mod absence: say so instead of sending it.
-                if (Compat.ModCompat.ServerHas(KernelVersion.Guid) ==
+                if (Compat.ModCompat.ServerHas(RuneskaldPlugin.Guid) ==
                         Compat.ServerModState.Absent)
                 {
                     // Only a proven Absent stops the send; while the verdict is Unknown the

@@ -15,6 +15,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using Runeskald.Core;
+using Patches = Runeskald.Core.Patches;
 using Runeskald.Net;
 using Runeskald.Pure;
 using UnityEngine;
@@ -177,8 +178,8 @@ namespace Runeskald.Compat
                 var result = new List<ModInfo>();
 
                 // Ourselves, for clients that know Runeskald by name.
-                result.Add(new ModInfo(KernelVersion.Guid, KernelVersion.Name,
-                    SemVer.Parse(KernelVersion.Version),
+                result.Add(new ModInfo(RuneskaldPlugin.Guid, RuneskaldPlugin.Name,
+                    SemVer.Parse(RuneskaldPlugin.Version),
                     ModRequirement.VersionCheckOnly, VersionMatch.Major));
 
                 // One entry for each instantiated plugin that carries RuneskaldModAttribute; a
@@ -319,8 +320,8 @@ namespace Runeskald.Compat
         static ZPackage HelloPackage()
         {
             var hello = new Hello {
-                HandshakeProtocol = Hello.ProtocolVersion,
-                LibraryVersion      = SemVer.Parse(KernelVersion.Version),
+                HandshakeProtocol = HelloCodec.CurrentProtocol,
+                LibraryVersion      = SemVer.Parse(RuneskaldPlugin.Version),
                 Mods                = new List<ModInfo>(LocalMods),
             };
 
@@ -337,7 +338,7 @@ namespace Runeskald.Compat
             // Clears the reason from an earlier failed join so the error screen cannot show it for
             // this attempt.
             _rejectText = null;
-            _hello.Send(peer, HelloPackage(), important: true);
+            _hello.Send(peer, HelloPackage(), immediate: true);
         }
 
 
@@ -419,11 +420,11 @@ namespace Runeskald.Compat
 
             // Lists are compared only when both protocols match; on a mismatch the single problem
             // names both library versions and both protocol numbers.
-            if (theirs != null && theirs.HandshakeProtocol != Hello.ProtocolVersion)
-                problems.Add(new CompatibilityProblem(KernelVersion.Guid,
+            if (theirs != null && theirs.HandshakeProtocol != HelloCodec.CurrentProtocol)
+                problems.Add(new CompatibilityProblem(RuneskaldPlugin.Guid,
                     "Runeskald " + theirs.LibraryVersion + " uses handshake " +
-                    theirs.HandshakeProtocol + ", the server's Runeskald " + KernelVersion.Version +
-                    " uses " + Hello.ProtocolVersion + "."));
+                    theirs.HandshakeProtocol + ", the server's Runeskald " + RuneskaldPlugin.Version +
+                    " uses " + HelloCodec.CurrentProtocol + "."));
             else
                 problems = Compatibility.Evaluate(LocalMods,
                     theirs != null ? theirs.Mods : new List<ModInfo>());
@@ -432,7 +433,7 @@ namespace Runeskald.Compat
             {
                 // Success answers with the host's own HELLO so the client can run its own check
                 // against it.
-                _hello.Send(peer, HelloPackage(), important: true);
+                _hello.Send(peer, HelloPackage(), immediate: true);
                 return true;
             }
 
@@ -445,7 +446,7 @@ namespace Runeskald.Compat
             {
                 var answer = new ZPackage();
                 answer.Write(text);
-                _reject.Send(peer, answer, important: true);
+                _reject.Send(peer, answer, immediate: true);
             }
             // A vanilla client (no HELLO back) keeps the plain refusal
             // and the game's generic version message.
@@ -464,10 +465,10 @@ namespace Runeskald.Compat
             var theirs = _serverHello != null ? _serverHello.Mods : new List<ModInfo>();
             List<CompatibilityProblem> problems;
             // On both sides Evaluate takes the server's list first and the client's list second.
-            if (_serverHello != null && _serverHello.HandshakeProtocol != Hello.ProtocolVersion)
+            if (_serverHello != null && _serverHello.HandshakeProtocol != HelloCodec.CurrentProtocol)
             {
                 problems = new List<CompatibilityProblem> {
-                    new CompatibilityProblem(KernelVersion.Guid,
+                    new CompatibilityProblem(RuneskaldPlugin.Guid,
                         "The server's Runeskald " + _serverHello.LibraryVersion +
                         " uses another handshake; update Runeskald on both sides.")
                 };

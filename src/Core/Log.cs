@@ -63,6 +63,8 @@ namespace Runeskald.Core {
         }
     }
 
+    internal enum PatchKind { Prefix, Postfix, Transpiler, Finalizer }
+
     internal sealed class PatchSpec {
         public Type Target;
         public string Method;
@@ -108,7 +110,7 @@ namespace Runeskald.Core {
             return Modules.TryGetValue(module, out s) && s.Active;
         }
 
-        internal static bool Apply(string module, System.Collections.Generic.IList<PatchSpec> specs, System.Collections.Generic.IList<MemberInfoCheck> members = null) {
+        internal static bool Apply(string module, System.Collections.Generic.IList<PatchSpec> specs, System.Collections.Generic.IList<MemberInfoCheck> checks = null) {
             // Each module gets its own Harmony id, so UnpatchSelf below removes only this module's
             // patches.
             var state = new ModuleState { Name = module, Harmony = new HarmonyLib.Harmony("dalsalix.runeskald." + module) };
@@ -128,8 +130,8 @@ namespace Runeskald.Core {
                 if (target == null) { state.Missing.Add("method " + spec.Describe() + extra); continue; }
                 found.Add(new System.Collections.Generic.KeyValuePair<reflection.MethodBase, PatchSpec>(target, spec));
             }
-            if (members != null) {
-                foreach (var m in members) if (!m.Found) state.Missing.Add(m.Description);
+            if (checks != null) {
+                foreach (var m in checks) if (!m.Found) state.Missing.Add(m.Description);
             }
             if (state.Missing.Count > 0) {
                 Log.Error("Module " + module + " is OFF: the game no longer has " + string.Join("; ", state.Missing.ToArray()) + ". Mods that use this module will report it; update Runeskald.");
@@ -141,7 +143,7 @@ namespace Runeskald.Core {
                     switch (pair.Value.Kind) {
                         case PatchKind.Prefix: state.Harmony.Patch(pair.Key, prefix: hm); break;
                         case PatchKind.Postfix: state.Harmony.Patch(pair.Key, postfix: hm); break;
-                        // Any kind other than Prefix or Postfix is applied as a transpiler.
+                        case PatchKind.Finalizer: state.Harmony.Patch(pair.Key, finalizer: hm); break;
                         default: state.Harmony.Patch(pair.Key, transpiler: hm); break;
                     }
                     state.PatchCount++;
@@ -151,7 +153,7 @@ namespace Runeskald.Core {
                 Log.Error("Module " + module + " is OFF: applying its patches failed: " + e);
                 // Rolls back the patches this module already applied, so a failure partway through
                 // does not leave the module half active.
-                state.Harmony.UnpatchSelf();
+                state.Harmony.UnpatchAll(state.Harmony.Id);
                 state.PatchCount = 0;
                 return false;
             }

@@ -17,6 +17,7 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using Runeskald.Content;
 using Runeskald.Core;
+using Patches = Runeskald.Core.Patches;
 using Runeskald.Pure;
 using UnityEngine;
 

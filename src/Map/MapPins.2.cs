@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using Runeskald.Core;
+using Patches = Runeskald.Core.Patches;
 using UnityEngine;
 
 namespace Runeskald.Map

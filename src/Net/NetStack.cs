@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using Runeskald.Core;
+using Patches = Runeskald.Core.Patches;
 using Runeskald.Pure;
 
 namespace Runeskald.Net

@@ -18,6 +18,7 @@ using HarmonyLib;
 using Runeskald.Admin;
 using Runeskald.Compat;
 using Runeskald.Core;
+using Patches = Runeskald.Core.Patches;
 using Runeskald.Net;
 using Runeskald.Pure;
 using Runeskald.UI;

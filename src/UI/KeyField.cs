@@ -8,6 +8,7 @@
  */
 using BepInEx.Configuration;
 using Runeskald.Core;
+using Patches = Runeskald.Core.Patches;
 using Runeskald.Input;
 using Runeskald.Pure;
 using System;
