@@ -99,3 +99,14 @@ internal sealed class ReportDocument
     private readonly List<string> _lines = new List<string>();
 }
 }
+
+/// <summary>How the report prints values.</summary>
+internal static class ReportText
+{
+    /// <summary>Text values in quotes, an empty one as (empty), other kinds as they are written.</summary>
+    public static string ShowValue(Type kind, string value)
+    {
+        if (string.IsNullOrEmpty(value)) return "(empty)";
+        return kind == typeof(string) ? "\"" + value + "\"" : value;
+    }
+}
