@@ -1159,3 +1159,9 @@ public static partial class GameUI
         ZCursor.Show();
     }
 }
+
+/// <summary>The game's two text fonts.</summary>
+public enum GameFont { Averia, Norse }
+
+/// <summary>Where the UI controls became ready: the title menu or a loaded world.</summary>
+public enum UiScene { MainMenu, World }

@@ -288,3 +288,6 @@ public sealed class MenuEntry {
   /// </summary>
   public Button Button { get; internal set; }
 }
+
+/// <summary>Where an entry goes in the title menu: after the game button of the same index in Anchors.</summary>
+public enum MenuPlace { AfterStartGame, AfterSettings, AfterCredits }

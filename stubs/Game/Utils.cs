@@ -36,3 +36,8 @@ public static class Utils {
 
     public static string GetPrefabName(GameObject gameObject) { return GetPrefabName(gameObject.name); }
 }
+
+/// <summary>Stand-in for the game's string extensions: the stable name hash (the same function as Runeskald.Pure.GameHash).</summary>
+public static class StringExtensionMethods {
+    public static int GetStableHashCode(this string s) => Runeskald.Pure.GameHash.Of(s);
+}

@@ -1,0 +1,126 @@
+/*
+ * Stand-in for the game's screens and input (InventoryGui, Container, InventoryElement,
+ * UITooltip, KeyHints, StoreGui, TextViewer, PlayerCustomizaton, GameCamera, PlayerController,
+ * Hud, ZInput, ZCursor): not the real game, only the members Runeskald calls. Nothing is drawn.
+ * InventoryGui.Awake builds the plain template objects the game's UI code copies (the player
+ * panel with its background, an item slot, a tooltip); ZInput reads keys from the Input stand-in.
+ */
+using System;
+using System.Collections.Generic;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class Container : MonoBehaviour { }
+
+public class GuiBar : MonoBehaviour {
+    public void SetValue(float value) { m_value = value; }
+    public float m_value;
+}
+
+public class InventoryElement : MonoBehaviour {
+    public Image m_icon;
+    public TMP_Text m_amount;
+    public TMP_Text m_quality;
+    public GuiBar m_durability;
+    public Image m_equiped;
+    public UITooltip m_tooltip;
+}
+
+public class InventoryGrid : MonoBehaviour {
+    public GameObject m_elementPrefab;
+}
+
+public class UITooltip : MonoBehaviour {
+    public GameObject m_tooltipPrefab;
+    public string m_topic = "";
+    public string m_text = "";
+    public void Set(string topic, string text) { m_topic = topic ?? ""; m_text = text ?? ""; }
+}
+
+public class InventoryGui : MonoBehaviour {
+    public static InventoryGui instance;
+    public RectTransform m_player;
+    public InventoryGrid m_playerGrid;
+    private bool m_visible;
+
+    /// <summary>Builds the templates the game's screen holds: the player panel and its background, a slot and a tooltip.</summary>
+    private void Awake() {
+        instance = this;
+        var panel = new GameObject("Player", typeof(RectTransform));
+        panel.transform.SetParent(transform, false);
+        m_player = (RectTransform)panel.transform;
+        var bkg = new GameObject("Bkg", typeof(RectTransform), typeof(Image));
+        bkg.transform.SetParent(panel.transform, false);
+        var text = new GameObject("Title", typeof(RectTransform), typeof(TextMeshProUGUI));
+        text.transform.SetParent(panel.transform, false);
+        var grid = new GameObject("PlayerGrid", typeof(RectTransform), typeof(InventoryGrid));
+        grid.transform.SetParent(panel.transform, false);
+        m_playerGrid = grid.GetComponent<InventoryGrid>();
+        var slot = new GameObject("InventoryElement", typeof(RectTransform), typeof(InventoryElement));
+        slot.SetActive(false);
+        slot.transform.SetParent(grid.transform, false);
+        var element = slot.GetComponent<InventoryElement>();
+        element.m_icon = Part<Image>(slot, "icon");
+        element.m_amount = Part<TextMeshProUGUI>(slot, "amount");
+        element.m_quality = Part<TextMeshProUGUI>(slot, "quality");
+        element.m_durability = Part<GuiBar>(slot, "durability");
+        element.m_equiped = Part<Image>(slot, "equiped");
+        element.m_tooltip = slot.AddComponent<UITooltip>();
+        element.m_tooltip.m_tooltipPrefab = new GameObject("InventoryTooltip", typeof(RectTransform));
+        m_playerGrid.m_elementPrefab = slot;
+    }
+
+    private static T Part<T>(GameObject parent, string name) where T : Component {
+        var go = new GameObject(name, typeof(RectTransform), typeof(T));
+        go.transform.SetParent(parent.transform, false);
+        return go.GetComponent<T>();
+    }
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
+    public void Show(Container container, int activeGroup = 1) { m_visible = true; }
+    public void Hide() { m_visible = false; }
+}
+
+public class KeyHints : MonoBehaviour {
+    public static KeyHints instance;
+    public GameObject m_buildHints;
+    public GameObject m_combatHints;
+    public GameObject m_primaryAttackGP;
+    public GameObject m_primaryAttackKB;
+    private void Awake() { instance = this; }
+    public void UpdateHints() { }
+}
+
+public static class StoreGui { public static bool IsVisible() => false; }
+public class TextViewer : MonoBehaviour {
+    public static TextViewer instance;
+    public bool IsVisible() => false;
+}
+public static class PlayerCustomizaton { public static bool IsBarberGuiVisible() => false; }
+
+public class GameCamera : MonoBehaviour {
+    public static GameCamera instance;
+    public static bool InFreeFly() => false;
+    private void Awake() { instance = this; }
+    public void UpdateMouseCapture() { ZCursor.LockState = CursorLockMode.Locked; ZCursor.Visible = false; }
+}
+
+public class PlayerController : MonoBehaviour {
+    public bool TakeInput(bool look = false) => true;
+}
+
+public class Hud : MonoBehaviour {
+    public class BuildUi { public bool SearchFieldFocused; }
+    public static Hud instance;
+    public BuildUi m_buildUi = new BuildUi();
+    private void Awake() { instance = this; }
+}
+
+public enum CursorLockMode { None, Locked, Confined }
+
+public static class ZCursor {
+    public static CursorLockMode LockState = CursorLockMode.None;
+    public static bool Visible = true;
+    public static void Show() { Visible = true; }
+}
