@@ -248,6 +248,18 @@ namespace Runeskald.Compat
                 hello.Mods : new List<ModInfo>();
         }
 
+        /// <summary>
+        /// The Runeskald version a client sent in its HELLO; this side's own for the local peer,
+        /// null while no HELLO of that peer is known.
+        /// </summary>
+        public static SemVer? ClientRuneskaldVersion(NetPeer client)
+        {
+            if (client == null) return null;
+            if (client.IsLocal) return SemVer.Parse(RuneskaldPlugin.Version);
+            Hello hello;
+            return ClientHellos.TryGetValue(client, out hello) ? hello.LibraryVersion : (SemVer?)null;
+        }
+
 
         /// <summary>True when the peer's mods include this GUID.</summary>
         public static bool ClientHas(NetPeer client, string guid)

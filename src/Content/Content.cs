@@ -120,6 +120,19 @@ namespace Runeskald.Content {
         }
     }
 
+    /// <summary>Which mod owns what: the plugin GUID behind an assembly.</summary>
+    public static class ContentRegistry {
+        /// <summary>The GUID of the plugin class in the assembly; its name when it holds none.</summary>
+        public static string OwnerGuid(reflection.Assembly a) {
+            if (a == null) return ContentModule.Owner(a);
+            foreach (var type in a.GetTypes()) {
+                var plugin = (BepInEx.BepInPlugin)Attribute.GetCustomAttribute(type, typeof(BepInEx.BepInPlugin));
+                if (plugin != null) return plugin.GUID;
+            }
+            return ContentModule.Owner(a);
+        }
+    }
+
     public static class Items {
         static readonly List<GameObject> List = new List<GameObject>();
 

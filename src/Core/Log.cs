@@ -105,12 +105,15 @@ namespace Runeskald.Core {
         /// </summary>
         private static readonly System.Collections.Generic.Dictionary<string, ModuleState> Modules = new System.Collections.Generic.Dictionary<string, ModuleState>(StringComparer.Ordinal);
 
+        /// <summary>The priority of the patches the framework's own modules depend on: they run before other mods' patches.</summary>
+        internal const int FrameworkPriority = HarmonyLib.Priority.First;
+
         public static bool IsActive(string module) {
             ModuleState s;
             return Modules.TryGetValue(module, out s) && s.Active;
         }
 
-        internal static bool Apply(string module, System.Collections.Generic.IList<PatchSpec> specs, System.Collections.Generic.IList<MemberInfoCheck> checks = null) {
+        internal static bool Apply(string module, System.Collections.Generic.List<PatchSpec> specs, System.Collections.Generic.List<MemberInfoCheck> checks = null) {
             // Each module gets its own Harmony id, so UnpatchSelf below removes only this module's
             // patches.
             var state = new ModuleState { Name = module, Harmony = new HarmonyLib.Harmony("dalsalix.runeskald." + module) };
@@ -190,6 +193,11 @@ namespace Runeskald.Core {
         /// <summary>
         /// Unlike PatchSpec.Describe, the description leaves out the argument types.
         /// </summary>
+        /// <summary>Passes when the named module's patches are active.</summary>
+        internal static MemberInfoCheck Module(string module) {
+            return new MemberInfoCheck { Description = "module " + module, Found = Patches.IsActive(module) };
+        }
+
         internal static MemberInfoCheck Method(Type type, string name, Type[] args, out reflection.MethodInfo method) {
             method = HarmonyLib.AccessTools.Method(type, name, args);
             return new MemberInfoCheck { Description = "method " + type.Name + "." + name, Found = method != null };
