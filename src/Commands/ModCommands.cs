@@ -448,7 +448,7 @@ namespace Runeskald.Commands
                 _channel.RequestFromServer(request,
                     delegate(NetPeer from, ZPackage reply) { PrintReply(reply, print); },
                     delegate { print("No answer from the server for '" + def.Name + "'."); },
-                    timeout: 15f);
+                    timeoutSeconds: 15f);
 
                 return;
             }

@@ -69,3 +69,25 @@ namespace Runeskald.Pure
         }
     }
 }
+
+namespace Runeskald.Pure
+{
+    /// <summary>The language an embedded translation resource is named for.</summary>
+    internal static class TranslationNames
+    {
+        /// <summary>
+        /// "MyMod.Translations.German.json" gives "German"; null when nothing stands between
+        /// ".Translations." and the extension.
+        /// </summary>
+        internal static string LanguageFromResource(string resource)
+        {
+            const string marker = ".Translations.";
+            int at = resource.IndexOf(marker, System.StringComparison.OrdinalIgnoreCase);
+            if (at < 0) return null;
+            string rest = resource.Substring(at + marker.Length);
+            int dot = rest.LastIndexOf('.');
+            string language = dot >= 0 ? rest.Substring(0, dot) : rest;
+            return language.Length > 0 ? language : null;
+        }
+    }
+}

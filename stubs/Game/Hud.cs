@@ -22,6 +22,11 @@ public class MessageHud : MonoBehaviour {
         System.Console.Out.WriteLine("[Message " + type + "] " + text);
     }
 
+    /// <summary>A message on every player's screen, through the routed "ShowMessage" RPC.</summary>
+    public void MessageAll(MessageType type, string text) {
+        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "ShowMessage", (int)type, text);
+    }
+
     /// <summary>The routed "ShowMessage" RPC: a message another peer sent to this screen.</summary>
     public static void RPC_ShowMessage(long sender, int type, string text) {
         if (instance != null) instance.ShowMessage((MessageType)type, text);

@@ -34,13 +34,15 @@ namespace SoftReferenceableAssets {
         public static void MakeAllAssetsLoadable() => AllLoadable = true;
     }
 
+    public enum LoadResult { RESULT_OK, RESULT_FAILED }
+
     public struct SoftReference<T> where T : UnityEngine.Object {
         public AssetID m_assetID;
         private int _loads;
         public SoftReference(AssetID id) { m_assetID = id; _loads = 0; }
         public bool IsValid => m_assetID.IsValid;
         public T Asset => _loads > 0 && Runtime.Objects.TryGetValue(m_assetID, out var o) ? o as T : null;
-        public void Load() => _loads++;
+        public LoadResult Load() { if (!Runtime.Objects.ContainsKey(m_assetID)) return LoadResult.RESULT_FAILED; _loads++; return LoadResult.RESULT_OK; }
         public void Release() { if (_loads > 0) _loads--; }
     }
 }

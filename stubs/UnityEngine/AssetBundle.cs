@@ -88,7 +88,7 @@ namespace UnityEngine
         {
             if (_made.TryGetValue(entry.Key, out var made) && made != null) return made;
             string assetName = Path.GetFileNameWithoutExtension(entry.Key);
-            if (entry.Value == typeof(GameObject)) made = new GameObject(assetName);
+            if (entry.Value == typeof(GameObject)) made = new GameObject(assetName) { _inScene = false };
             else if (entry.Value == typeof(Texture2D)) made = new Texture2D(2, 2);
             else if (entry.Value == typeof(Material)) made = new Material((Shader)null);
             else made = (Object)Activator.CreateInstance(entry.Value);

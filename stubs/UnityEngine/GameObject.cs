@@ -21,6 +21,10 @@ namespace UnityEngine
         internal readonly List<Component> _components = new List<Component>();
         internal Transform _transform;
         internal bool _activeSelf = true;
+        /// <summary>False for an object loaded from a bundle (an asset), true for one made or copied in the scene.</summary>
+        internal bool _inScene = true;
+
+        public SceneManagement.Scene scene => new SceneManagement.Scene(_inScene);
 
         /// <summary>Layer number; stored only.</summary>
         public int layer { get; set; }
@@ -365,5 +369,15 @@ namespace UnityEngine
             }
             Unregister(this);
         }
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public struct Scene
+    {
+        private readonly bool _valid;
+        public Scene(bool valid) { _valid = valid; }
+        public bool IsValid() => _valid;
     }
 }
