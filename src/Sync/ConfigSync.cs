@@ -820,7 +820,8 @@ namespace Runeskald.Sync {
             return s;
         }
 
-        internal void ApplyServer(ConfigSnapshot s)
+        /// <returns>null when applied, else why the pack was refused (nothing changed)</returns>
+        internal string ApplyServer(ConfigSnapshot s)
         {
             // Two passes: every value is parsed and checked first, and only if all pass is
             // anything written. A bad pack therefore changes no entry and fires no event.
@@ -843,9 +844,8 @@ namespace Runeskald.Sync {
                         // One bad value and all is refused: the server
                         // writes them as one pack, so this is a broken
                         // pack, not a number out of range.
-                        Log.Warn(Id + ": server value of synced value '" + v.Key
-                            + "' is not a " + sv.ValueType.Name + "; keeping all current values.");
-                        return;
+                        return Id + ": server value of synced value '" + v.Key
+                            + "' is not a " + sv.ValueType.Name + ".";
                     }
 
                     mine.Add(new KeyValuePair<SyncedValueBase, object>(sv, mv));
@@ -866,9 +866,8 @@ namespace Runeskald.Sync {
                     // One bad value and all is refused: the server
                     // writes them as one pack, so this is a broken
                     // pack, not a number out of range.
-                    Log.Warn(Id + ": server value of " + v.Section + "/" + v.Key + " is not a "
-                        + it.Entry.SettingType.Name + " (" + ex.Message + "); keeping all current values.");
-                    return;
+                    return Id + ": server value of " + v.Section + "/" + v.Key + " is not a "
+                        + it.Entry.SettingType.Name + " (" + ex.Message + ").";
                 }
 
                 // The range check uses this player's AcceptableValues. One value outside them
@@ -876,9 +875,8 @@ namespace Runeskald.Sync {
                 var av = it.Entry.Description != null ? it.Entry.Description.AcceptableValues : null;
                 if (av != null && !av.IsValid(value))
                 {
-                    Log.Warn(Id + ": server value '" + v.Value + "' of " + v.Section + "/" + v.Key
-                        + " is outside its allowed range; keeping all current values.");
-                    return;
+                    return Id + ": server value '" + v.Value + "' of " + v.Section + "/" + v.Key
+                        + " is outside its allowed range.";
                 }
 
                 values.Add(new KeyValuePair<Item, object>(it, value));
@@ -940,6 +938,7 @@ namespace Runeskald.Sync {
             // Synchronized fires on every pack that passes the checks, and MarkReady follows it.
             SafeEvents.Invoke(Synchronized, firstTime, "ModConfig.Synchronized(" + Id + ")");
             MarkReady();
+            return null;
         }
 
         internal ConfigEditResult ApplyAdminEdit(NetPeer from, ConfigValue v, out string inForce)

@@ -112,7 +112,7 @@ namespace Runeskald.UI
             }, null);
             if (!_active) return;
             Hotkeys.Changed += TextChanged;
-            Localization.OnLanguageChange += TextChanged;
+            global::Localization.OnLanguageChange += TextChanged;
         }
 
         /// <summary>

@@ -233,8 +233,8 @@ namespace Runeskald.UI
             // Null gives an empty string. A text without `$`, or one when there is no Localization
             // instance, is returned unchanged.
             if (text == null) return "";
-            return text.IndexOf('$') < 0 || Localization.instance == null
-                ? text : Localization.instance.Localize(text);
+            return text.IndexOf('$') < 0 || global::Localization.instance == null
+                ? text : global::Localization.instance.Localize(text);
         }
 
         /// <summary>
