@@ -11,6 +11,11 @@ namespace TMPro
 
     public class TMP_FontAsset : Object { }
 
+    public static class TMP_Settings
+    {
+        public static TMP_FontAsset defaultFontAsset { get; set; }
+    }
+
     public class TMP_Text : Graphic
     {
         public string text { get; set; } = "";

@@ -22,8 +22,13 @@ namespace UnityEngine.EventSystems
     public class EventSystem : UIBehaviour
     {
         public static EventSystem current { get; set; }
+        public bool alreadySelecting { get; private set; }
         public GameObject currentSelectedGameObject { get; private set; }
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+        public void SetSelectedGameObject(GameObject selected)
+        {
+            alreadySelecting = true;
+            try { currentSelectedGameObject = selected; } finally { alreadySelecting = false; }
+        }
     }
 }
 
@@ -72,6 +77,7 @@ namespace UnityEngine.UI
         public class ToggleEvent : UnityEvent<bool> { }
         public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
         public Graphic graphic;
+        public ToggleGroup group { get; set; }
         private bool _isOn;
         public bool isOn { get => _isOn; set { if (_isOn == value) return; _isOn = value; onValueChanged.Invoke(value); } }
         public void SetIsOnWithoutNotify(bool value) => _isOn = value;
@@ -100,8 +106,14 @@ namespace UnityEngine.UI
         public void SetValueWithoutNotify(float v) => _value = v;
     }
 
+    public class ToggleGroup : EventSystems.UIBehaviour { }
+
     public class Scrollbar : Selectable
     {
+        public class ScrollEvent : UnityEvent<float> { }
+        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
+        public Direction direction { get; set; }
         public float value { get; set; }
     }
 
@@ -113,6 +125,11 @@ namespace UnityEngine.UI
         public bool vertical { get; set; } = true;
         public Scrollbar verticalScrollbar { get; set; }
         public float verticalNormalizedPosition { get; set; } = 1f;
+        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public float scrollSensitivity { get; set; } = 1f;
+        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
     }
 
     public class Mask : EventSystems.UIBehaviour { public bool showMaskGraphic { get; set; } = true; }
@@ -168,6 +185,11 @@ namespace TMPro
     {
         public class SubmitEvent : UnityEvent<string> { }
         public class OnChangeEvent : UnityEvent<string> { }
+        public class SelectionEvent : UnityEvent<string> { }
+        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public SelectionEvent onSelect { get; set; } = new SelectionEvent();
+        public SelectionEvent onDeselect { get; set; } = new SelectionEvent();
+        public LineType lineType { get; set; }
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();

@@ -19,15 +19,19 @@ namespace UnityEngine
     {
         /// <summary>Shaders the engine knows by name; a stand-in host adds its own here.</summary>
         public static readonly Dictionary<string, Shader> Known = new Dictionary<string, Shader>(StringComparer.Ordinal);
+        public int renderQueue { get; set; } = 2000;
         public static Shader Find(string name) => name != null && Known.TryGetValue(name, out var s) && s != null ? s : null;
     }
 
     public class Material : Object
     {
         private readonly Dictionary<string, Texture> _textures = new Dictionary<string, Texture>(StringComparer.Ordinal);
+        private int _queue = -1;
         public Shader shader { get; set; }
+        /// <summary>The shader's queue until one is set on the material.</summary>
+        public int renderQueue { get => _queue >= 0 ? _queue : shader != null ? shader.renderQueue : 2000; set => _queue = value; }
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; foreach (var t in source._textures) _textures[t.Key] = t.Value; }
+        public Material(Material source) { shader = source.shader; _queue = source._queue; foreach (var t in source._textures) _textures[t.Key] = t.Value; }
         public bool HasProperty(string name) => _textures.ContainsKey(name);
         public Texture GetTexture(string name) => _textures.TryGetValue(name, out var t) ? t : null;
         public void SetTexture(string name, Texture value) => _textures[name] = value;
@@ -69,7 +73,10 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public RequireComponent(Type type) { }
+        public Type m_Type0, m_Type1, m_Type2;
+        public RequireComponent(Type type) { m_Type0 = type; }
+        public RequireComponent(Type type, Type type2) { m_Type0 = type; m_Type1 = type2; }
+        public RequireComponent(Type type, Type type2, Type type3) { m_Type0 = type; m_Type1 = type2; m_Type2 = type3; }
     }
 
     public static class Resources

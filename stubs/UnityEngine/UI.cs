@@ -1,6 +1,6 @@
 /*
  * Stand-in for UnityEngine's events (Events), UI base types (EventSystems.UIBehaviour, UI.Graphic,
- * UI.Image) and Canvas: not the real engine; only what Runeskald and the other stand-ins call.
+ * UI.Image, CanvasScaler, LayoutRebuilder) and Canvas, CanvasGroup: not the real engine; only what Runeskald and the other stand-ins call.
  * Nothing is drawn; events keep their listeners and Invoke calls them.
  */
 using System;
@@ -49,18 +49,46 @@ namespace UnityEngine.UI
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
+        public Material material { get; set; }
     }
 
     public class Image : Graphic
     {
+        public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite { get; set; }
+        public Type type { get; set; }
+        public float pixelsPerUnitMultiplier { get; set; } = 1f;
+    }
+
+    public class CanvasScaler : EventSystems.UIBehaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public ScaleMode uiScaleMode { get; set; }
+        public float referencePixelsPerUnit { get; set; } = 100f;
+    }
+
+    public class GraphicRaycaster : EventSystems.UIBehaviour { }
+
+    /// <summary>Nothing is laid out in the stand-in, so a rebuild has nothing to do.</summary>
+    public static class LayoutRebuilder
+    {
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
     }
 }
 
 namespace UnityEngine
 {
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
     public sealed class Canvas : Behaviour
     {
         public int sortingOrder { get; set; }
+        public RenderMode renderMode { get; set; }
+    }
+
+    public sealed class CanvasGroup : Behaviour
+    {
+        public float alpha { get; set; } = 1f;
+        public bool blocksRaycasts { get; set; } = true;
     }
 }
