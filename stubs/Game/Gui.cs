@@ -1,9 +1,12 @@
 /*
  * Stand-in for the game's screens and input (InventoryGui, Container, InventoryElement,
- * UITooltip, KeyHints, StoreGui, TextViewer, PlayerCustomizaton, GameCamera, PlayerController,
- * Hud, ZInput, ZCursor): not the real game, only the members Runeskald calls. Nothing is drawn.
- * InventoryGui.Awake builds the plain template objects the game's UI code copies (the player
- * panel with its background, an item slot, a tooltip); ZInput reads keys from the Input stand-in.
+ * UITooltip, KeyHints, UIInputHint, UIGamePad, GuiScaler, StoreGui, TextViewer, PlayerCustomizaton,
+ * GameCamera, PlayerController, Hud, ZInput, ZCursor): not the real game, only the members
+ * Runeskald calls. Nothing is drawn. InventoryGui.Awake builds the plain template objects the
+ * game's UI code copies (the player panel with its background, an item slot, a tooltip, the craft
+ * button, the PvP toggle, the recipe scrollbar); KeyHints.Awake builds its two hint groups (a
+ * keyboard and a gamepad side each) and one keyboard and one gamepad row; ZInput reads keys from
+ * the Input stand-in.
  */
 using System;
 using System.Collections.Generic;
@@ -24,6 +27,9 @@ public class InventoryElement : MonoBehaviour {
     public TMP_Text m_quality;
     public GuiBar m_durability;
     public Image m_equiped;
+    public Image m_queued;
+    public Image m_noteleport;
+    public Image m_food;
     public UITooltip m_tooltip;
 }
 
@@ -42,6 +48,9 @@ public class InventoryGui : MonoBehaviour {
     public static InventoryGui instance;
     public RectTransform m_player;
     public InventoryGrid m_playerGrid;
+    public Button m_craftButton;
+    public Toggle m_pvp;
+    public Scrollbar m_recipeListScroll;
     private bool m_visible;
 
     /// <summary>Builds the templates the game's screen holds: the player panel and its background, a slot and a tooltip.</summary>
@@ -66,9 +75,18 @@ public class InventoryGui : MonoBehaviour {
         element.m_quality = Part<TextMeshProUGUI>(slot, "quality");
         element.m_durability = Part<GuiBar>(slot, "durability");
         element.m_equiped = Part<Image>(slot, "equiped");
+        element.m_queued = Part<Image>(slot, "queued");
+        element.m_noteleport = Part<Image>(slot, "noteleport");
+        element.m_food = Part<Image>(slot, "foodicon");
         element.m_tooltip = slot.AddComponent<UITooltip>();
         element.m_tooltip.m_tooltipPrefab = new GameObject("InventoryTooltip", typeof(RectTransform));
         m_playerGrid.m_elementPrefab = slot;
+        m_craftButton = Part<Button>(gameObject, "Craft");
+        Part<TextMeshProUGUI>(m_craftButton.gameObject, "Text");
+        Part<UIGamePad>(m_craftButton.gameObject, "gamepad_hint");
+        m_pvp = Part<Toggle>(gameObject, "PVP");
+        Part<TextMeshProUGUI>(m_pvp.gameObject, "Label");
+        m_recipeListScroll = Part<Scrollbar>(gameObject, "RecipeScroll");
     }
 
     private static T Part<T>(GameObject parent, string name) where T : Component {
@@ -88,9 +106,57 @@ public class KeyHints : MonoBehaviour {
     public GameObject m_combatHints;
     public GameObject m_primaryAttackGP;
     public GameObject m_primaryAttackKB;
-    private void Awake() { instance = this; }
+
+    private void Awake() {
+        instance = this;
+        m_buildHints = Group("BuildHints");
+        m_combatHints = Group("CombatHints");
+        var hint = m_combatHints.GetComponent<UIInputHint>();
+        m_primaryAttackKB = new GameObject("Attack", typeof(RectTransform));
+        m_primaryAttackKB.transform.SetParent(hint.m_mouseKeyboardHint.transform, false);
+        Child<TextMeshProUGUI>(m_primaryAttackKB, "Text").text = "$settings_attack";
+        var cap = Child<Image>(m_primaryAttackKB, "key_bkg");
+        Child<TextMeshProUGUI>(cap.gameObject, "Key").text = "Mouse 1";
+        Child<TextMeshProUGUI>(m_primaryAttackKB, "Text2");
+        m_primaryAttackGP = new GameObject("Attack", typeof(RectTransform));
+        m_primaryAttackGP.transform.SetParent(hint.m_gamepadHint.transform, false);
+        Child<TextMeshProUGUI>(m_primaryAttackGP, "Text").text = "$settings_attack";
+    }
+
+    private GameObject Group(string name) {
+        var group = new GameObject(name, typeof(RectTransform), typeof(CanvasGroup), typeof(UIInputHint));
+        group.transform.SetParent(transform, false);
+        group.SetActive(false);
+        var hint = group.GetComponent<UIInputHint>();
+        hint.m_mouseKeyboardHint = new GameObject("Keyboard", typeof(RectTransform), typeof(VerticalLayoutGroup));
+        hint.m_mouseKeyboardHint.transform.SetParent(group.transform, false);
+        hint.m_gamepadHint = new GameObject("Gamepad", typeof(RectTransform), typeof(VerticalLayoutGroup));
+        hint.m_gamepadHint.transform.SetParent(group.transform, false);
+        hint.m_inputLayoutSettings.Add(name);
+        return group;
+    }
+
+    private static T Child<T>(GameObject parent, string name) where T : Component {
+        var go = new GameObject(name, typeof(RectTransform), typeof(T));
+        go.transform.SetParent(parent.transform, false);
+        return go.GetComponent<T>();
+    }
+
     public void UpdateHints() { }
 }
+
+/// <summary>A hint group's keyboard and gamepad sides, with the layouts the game switches between.</summary>
+public class UIInputHint : MonoBehaviour {
+    public GameObject m_mouseKeyboardHint;
+    public GameObject m_gamepadHint;
+    public List<string> m_inputLayoutSettings = new List<string>();
+}
+
+/// <summary>A controller prompt on a button; holds nothing here.</summary>
+public class UIGamePad : MonoBehaviour { }
+
+/// <summary>Scales a canvas with the game's GUI scale setting; holds nothing here.</summary>
+public class GuiScaler : MonoBehaviour { }
 
 public static class StoreGui { public static bool IsVisible() => false; }
 public class TextViewer : MonoBehaviour {

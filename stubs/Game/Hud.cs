@@ -38,6 +38,7 @@ public class Menu : MonoBehaviour {
     public static Menu instance;
     /// <summary>Host API: whether the pause menu is open.</summary>
     public bool m_visible;
+    public GameObject m_settingsPrefab;
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -50,6 +51,7 @@ public class TextInput : MonoBehaviour {
     public static TextInput instance;
     /// <summary>Host API: whether the text dialog is open.</summary>
     public bool m_visible;
+    public TMPro.TMP_InputField m_inputField;
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }

@@ -17,6 +17,14 @@ public class ItemDrop : MonoBehaviour {
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
+        public float m_durability = 100f;
+        public bool m_equipped;
+        public int m_variant;
+
+        public Sprite GetIcon() => m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[Math.Min(m_variant, m_shared.m_icons.Length - 1)];
+        public float GetMaxDurability() => m_shared.m_maxDurability;
+        public float GetDurabilityPercentage() => GetMaxDurability() <= 0f ? 1f : Math.Min(1f, m_durability / GetMaxDurability());
+        public string GetTooltip() => m_shared.m_description;
 
         public ItemData Clone() {
             var copy = (ItemData)MemberwiseClone();
@@ -32,6 +40,8 @@ public class ItemDrop : MonoBehaviour {
         public int m_maxStackSize = 1;
         public int m_maxQuality = 1;
         public bool m_useDurability;
+        public float m_maxDurability = 100f;
+        public PieceTable m_buildPieces;
         public bool m_teleportable = true;
         public Sprite[] m_icons = new Sprite[0];
     }
@@ -52,5 +62,6 @@ public class Piece : MonoBehaviour {
     public string m_description = "";
     public Sprite m_icon;
     public PieceCategory m_category;
+    public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
 }

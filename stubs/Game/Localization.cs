@@ -2,7 +2,8 @@
  * Stand-in for the game's Localization: not the real game, only the members Runeskald calls. The
  * settings hold the game's text files (CSV: "key,English,German,..." then one word a row, cells
  * without quotes); SetupLanguage reads the chosen column, English first, into m_translations,
- * and Localize replaces "$word" tokens from that table.
+ * and Localize replaces "$word" tokens from that table (a component keeps the text it was first
+ * localized from until RemoveTextFromCache).
  */
 using System;
 using System.Collections.Generic;
@@ -80,7 +81,9 @@ public class Localization {
         return true;
     }
 
-    public void RemoveTextFromCache(string text) => m_cache.Texts.Remove(text);
+    /// <summary>Forgets the text a component was localized from, so its next Localize reads its new text.</summary>
+    public void RemoveTextFromCache(TMPro.TMP_Text text) => m_localizedTexts.Remove(text);
+    private readonly Dictionary<TMPro.TMP_Text, string> m_localizedTexts = new Dictionary<TMPro.TMP_Text, string>();
 
     public string Localize(string text) {
         if (string.IsNullOrEmpty(text)) return text;
@@ -98,6 +101,9 @@ public class Localization {
     }
 
     public void Localize(Transform root) {
-        foreach (var t in root.GetComponentsInChildren<TMPro.TMP_Text>(true)) t.text = Localize(t.text);
+        foreach (var t in root.GetComponentsInChildren<TMPro.TMP_Text>(true)) {
+            if (!m_localizedTexts.TryGetValue(t, out var source)) m_localizedTexts[t] = source = t.text;
+            t.text = Localize(source);
+        }
     }
 }

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the game's item database (ObjectDB), prefab scene (ZNetScene), recipes, status
- * effects, build-piece tables and processing stations: not the real game, only the members
- * Runeskald calls. ObjectDB and ZNetScene index their lists on Awake as the game does when a
+ * effects, build-piece tables, processing stations and the scripts a prefab may carry (ZNetView,
+ * ZSFX, LightLod, LightFlicker): not the real game, only the members Runeskald calls. ObjectDB and ZNetScene index their lists on Awake as the game does when a
  * world loads; nothing is simulated beyond that.
  */
 using System;
@@ -73,6 +73,8 @@ public class Recipe : ScriptableObject {
 
 public class StatusEffect : ScriptableObject {
     public string m_name = "";
+
+    public int NameHash() => name.GetStableHashCode();
 }
 
 public class CraftingStation : MonoBehaviour {
@@ -111,3 +113,14 @@ public class CookingStation : MonoBehaviour {
     }
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
 }
+
+/// <summary>Marks a prefab as a networked object of the scene; holds nothing here.</summary>
+public class ZNetView : MonoBehaviour { }
+
+/// <summary>A sound effect: the clips it picks from.</summary>
+public class ZSFX : MonoBehaviour {
+    public AudioClip[] m_audioClips = new AudioClip[0];
+}
+
+public class LightLod : MonoBehaviour { }
+public class LightFlicker : MonoBehaviour { }
