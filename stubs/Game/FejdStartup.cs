@@ -62,6 +62,7 @@ public class FejdStartup : MonoBehaviour {
     }
 
     private void Update() {
+        ZInput.instance.InternalUpdate(Time.deltaTime);
         UpdateKeyboard();
         UpdateGamepad();
     }

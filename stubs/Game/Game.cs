@@ -4,7 +4,8 @@
  * profile (Player.Load) when one exists and raises m_playerInitialSpawn, as the game does the
  * first time the player appears in a world. With StandInAutoSpawn on, Update does this by itself
  * once the session allows a local player: on a single player or host server at once, on a client
- * once its connection status is Connected; never on a dedicated server.
+ * once its connection status is Connected; never on a dedicated server. Update also runs ZInput's
+ * per-frame update.
  */
 using System;
 using System.IO;
@@ -30,6 +31,8 @@ public class Game : MonoBehaviour {
     }
 
     private void Update() {
+        ZInput.instance.InternalUpdate(Time.deltaTime);
+        ZInput.instance.InternalUpdateFixed(Time.deltaTime);
         if (!StandInAutoSpawn || Player.m_localPlayer != null || !m_firstSpawn) return;
         ZNet net = ZNet.instance;
         if (net == null || net.IsDedicated()) return;

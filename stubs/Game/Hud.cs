@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game's screens that Runeskald asks about or writes to: MessageHud (messages on
- * the player's screen, kept in a list and written to standard output), Menu and TextInput
- * (whether they stand in front of the world). Not the real game; the host may set their flags.
+ * the player's screen, kept in a list and written to standard output), Menu (the game menu, which
+ * Escape opens and closes) and TextInput (whether they stand in front of the world). Not the real
+ * game; the host may set their flags.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -44,7 +45,14 @@ public class Menu : MonoBehaviour {
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() { return instance != null && instance.m_visible; }
-    public void Show() { m_visible = true; }
+    public void Show() { m_visible = true; System.Console.Out.WriteLine("[Menu] The game menu is open"); }
+    public void Hide() { m_visible = false; }
+
+    /// <summary>Escape opens the game menu, or closes it when open.</summary>
+    private void Update() {
+        if (!ZInput.GetKeyDown(KeyCode.Escape)) return;
+        if (m_visible) Hide(); else Show();
+    }
 }
 
 public class TextInput : MonoBehaviour {

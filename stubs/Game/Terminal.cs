@@ -5,7 +5,8 @@
  * Runeskald) and adds the game's own commands; each ConsoleCommand adds itself to the table when
  * constructed. TryRunCommand splits a typed line on spaces, finds the command by its first word
  * (case-insensitive), checks it may run here, and runs it. AddString is the output: it keeps the
- * line in the terminal's buffer and writes it to System.Console.Out.
+ * line in the terminal's buffer and writes it to System.Console.Out. The game's commands here: help,
+ * echo, clear, devcommands, the raiseskill / resetskill cheats and save.
  */
 using System;
 using System.Collections.Generic;
@@ -141,6 +142,15 @@ public class Terminal : MonoBehaviour {
             m_cheat = !m_cheat;
             args.Context.AddString("Dev commands: " + m_cheat);
         }, onlyAdmin: true);
+        new ConsoleCommand("raiseskill", "[skill] [amount] Raises a skill of the local player", delegate (ConsoleEventArgs args) {
+            float amount;
+            if (args.Length < 2 || Player.m_localPlayer == null) return;
+            args.TryParameterFloat(2, out amount, 1f);
+            Player.m_localPlayer.GetSkills().CheatRaiseSkill(args[1], amount);
+        }, isCheat: true);
+        new ConsoleCommand("resetskill", "[skill] Resets a skill of the local player", delegate (ConsoleEventArgs args) {
+            if (args.Length >= 2 && Player.m_localPlayer != null) Player.m_localPlayer.GetSkills().CheatResetSkill(args[1]);
+        }, isCheat: true);
         new ConsoleCommand("save", "Saves the world", delegate (ConsoleEventArgs args) {
             ZNet.instance.Save();
             args.Context.AddString("World saved");

@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game's input layer (ZInput): not the real game, only the members Runeskald
  * calls. Keys are read from the UnityEngine.Input stand-in; gamepad buttons are named buttons
- * the host presses with StandInPress / StandInRelease.
+ * the host presses with StandInPress / StandInRelease. InternalUpdate (run by the frame's game
+ * objects, the title menu or the world) starts a new frame of button states.
  */
 using System;
 using System.Collections.Generic;
@@ -41,6 +42,9 @@ public class ZInput {
     public static bool StandInGamepad;
     public static void StandInPress(string button) { Tick(); if (Held.Add(button)) Down.Add(button); }
     public static void StandInRelease(string button) { Tick(); if (Held.Remove(button)) Up.Add(button); }
+
+    public void InternalUpdate(float dt) { Tick(); }
+    public void InternalUpdateFixed(float dt) { }
 
     private static void Tick() {
         if (_frame == Time.frameCount) return;
