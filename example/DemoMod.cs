@@ -29,9 +29,9 @@ namespace RuneskaldExample {
         private GameObject _window;
 
         private void Awake() {
-            var greeting = Config.Bind("General", "Greeting", "Hello", "What demo_hello says; the server's value is in force.");
+            var greeting = Config.Bind("General", "Greeting", "Hello", "What demo_hello says; the server's value is in force, and an admin may change it.");
             var windowKey = Config.Bind("Keys", "Window", new KeyboardShortcut(KeyCode.F8), "Opens the demo window.");
-            var config = ConfigSync.For(this).Add(greeting);
+            var config = ConfigSync.For(this).Add(greeting, SyncMode.Free);
             var ping = RuneNet.RegisterRequests("runedemo/ping", (from, request) => {
                 var answer = new ZPackage();
                 answer.Write("pong: " + request.ReadString());

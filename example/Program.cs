@@ -8,7 +8,10 @@
  *   !wait <seconds>    let frames run before the next line      !quit  leave (end of input too)
  *
  * Usage: dotnet run --project example -- [single|server|client|host] [--port N] [--address A]
- *        [--name PlayerName] [--dir Folder]
+ *        [--name PlayerName] [--dir Folder] [--admin Host]
+ *        [--no-demo]
+ * (--admin: a client address the server treats as an admin, e.g. 127.0.0.1; --no-demo: without
+ * the demo mod, which a server with it requires)
  * The port and address are settings (default: ZNet's port on localhost); each process keeps its
  * config and saves under --dir (default run/<role>).
  */
@@ -26,12 +29,15 @@ namespace RuneskaldExample {
 
         public static int Main(string[] args) {
             string role = "single", dir = null;
+            bool noDemo = false;
             for (int i = 0; i < args.Length; i++) {
                 switch (args[i]) {
                     case "--port": ZNet.StandInPort = int.Parse(args[++i]); break;
                     case "--address": ZNet.StandInAddress = args[++i]; break;
                     case "--name": ZNet.StandInPlayerName = args[++i]; break;
                     case "--dir": dir = args[++i]; break;
+                    case "--admin": ZNet.StandInAdmins.Add(args[++i]); break;
+                    case "--no-demo": noDemo = true; break;
                     default: role = args[i]; break;
                 }
             }
@@ -44,13 +50,14 @@ namespace RuneskaldExample {
             }
             Paths.GameRootPath = Path.GetFullPath(dir ?? Path.Combine("run", role));
             Directory.CreateDirectory(Paths.GameRootPath);
+            Utils.StandInSaveDataPath = Path.Combine(Paths.GameRootPath, "savedata");
             bool headless = role == "server";
             if (headless) SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Null;
 
             // BepInEx loads the plugins before the title menu.
             var plugins = new GameObject("BepInEx_Manager");
             plugins.AddComponent<RuneskaldPlugin>();
-            plugins.AddComponent<DemoMod>();
+            if (!noDemo) plugins.AddComponent<DemoMod>();
 
             if (!headless) {
                 new GameObject("FejdStartup").AddComponent<FejdStartup>();
