@@ -12,6 +12,13 @@ namespace Runeskald.Assets
 {
     public static partial class GameAssets
     {
+        /// <summary>The game's asset of this kind at an address (a name, or a path); null where none.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static T Find<T>(string address) where T : UnityEngine.Object
+        {
+            return FindFor(typeof(T), address, Assembly.GetCallingAssembly()) as T;
+        }
+
         // The kind's name as stand-in rules speak of it.
         private static string Kind(Type type)
         {

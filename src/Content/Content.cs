@@ -69,6 +69,7 @@ namespace Runeskald.Content {
                 _inTableSetup--;
             }
             Apply(__instance);
+            Runeskald.Assets.GameAssets.WorldReady(ZNetScene.instance != null);
         }
 
         internal static void Apply(ObjectDB db) {
@@ -100,6 +101,7 @@ namespace Runeskald.Content {
             try { Conversions.InjectInto(__instance); }
             catch (Exception e) { Log.Error("Adding station conversions failed: " + e); }
             SafeEvents.Invoke(SceneReady, __instance, "ContentModule.SceneReady");
+            Runeskald.Assets.GameAssets.WorldReady(ObjectDB.instance != null && ObjectDB.instance.m_items.Count > 0);
         }
 
         /// Live registrations after load: called by Items.Add etc. Applies to the live ObjectDB and ZNetScene.

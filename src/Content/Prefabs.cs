@@ -216,6 +216,7 @@ namespace Runeskald.Content
             // Recorded even without a live scene, so InjectBeforeAwake adds it to the next scene.
             Registered[prefab.name] = prefab;
             Owners[prefab.name] = owner;
+            Runeskald.Assets.GameAssets.FillRegistered(prefab, System.Reflection.Assembly.GetCallingAssembly());
             if (ZNetScene.instance != null)
             {
                 AddToScene(ZNetScene.instance, prefab);
@@ -299,6 +300,7 @@ namespace Runeskald.Content
         internal static void ForgetLoadedIndex()
         {
             Loaded.Invalidate();
+            Runeskald.Assets.GameAssets.ForgetLoadedIndex();
             // Called by Refresh. After it, the next Find that reaches the last step rescans loaded
             // objects.
             Runeskald.UI.GameUI.ForgetSprites();
