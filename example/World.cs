@@ -8,10 +8,10 @@ using System.Collections.Generic;
 using UnityEngine;
 
 namespace RuneskaldExample {
-    internal static class World {
+    public static class World {
         private static readonly GameObject Prefabs = Holder("Prefabs");
 
-        internal static GameObject Load() {
+        public static GameObject Load() {
             if (Localization.StandInFiles.Count == 0)
                 Localization.StandInFiles.Add(new TextAsset("key,English\nitem_wood,Wood\nitem_resin,Resin\npiece_workbench,Workbench\nsettings_attack,Attack\n"));
             var scene = new GameObject("_GameMain");
@@ -62,8 +62,7 @@ namespace RuneskaldExample {
             Part<GameCamera>(scene);
             Part<InventoryGui>(scene);
             Part<KeyHints>(scene);
-            var map = Part<Minimap>(scene);
-            Game.m_playerInitialSpawn += map.LoadMapData;
+            Part<Minimap>(scene);
 
             scene.SetActive(true);
             zones.SetupLocations();

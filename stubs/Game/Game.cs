@@ -1,7 +1,7 @@
 /*
  * Stand-in for the game's Game object: not the real game, only what Runeskald uses, plus the host
  * API that spawns the local player. StandInSpawnPlayer creates the local Player, loads its saved
- * profile (Player.Load) when one exists and raises m_playerInitialSpawn, as the game does the
+ * profile (Player.Load) when one exists, loads the map (Minimap.LoadMapData) and raises m_playerInitialSpawn, as the game does the
  * first time the player appears in a world. With StandInAutoSpawn on, Update does this by itself
  * once the session allows a local player: on a single player or host server at once, on a client
  * once its connection status is Connected; never on a dedicated server. Update also runs ZInput's
@@ -64,6 +64,7 @@ public class Game : MonoBehaviour {
         Player.m_localPlayer = player;
         string path = ProfilePath();
         if (File.Exists(path)) player.Load(new ZPackage(File.ReadAllBytes(path)));
+        if (Minimap.instance != null) Minimap.instance.LoadMapData();
         ZLog.Log("Local player " + player.GetPlayerName() + " spawned");
         bool first = instance == null || instance.m_firstSpawn;
         if (instance != null) instance.m_firstSpawn = false;
