@@ -34,6 +34,7 @@ public class Localization {
     private Dictionary<string, string> m_translations = new Dictionary<string, string>(StringComparer.Ordinal);
     private readonly Cache m_cache = new Cache();
     private string m_language = "English";
+    private List<string> m_languages;
 
     public static Localization instance {
         get {
@@ -47,8 +48,10 @@ public class Localization {
 
     public string GetSelectedLanguage() => m_language;
 
+    /// <summary>The languages of the game's files, read once; the list itself is handed out, as the game does.</summary>
     public List<string> GetLanguages() {
-        var list = new List<string>();
+        if (m_languages != null) return m_languages;
+        var list = m_languages = new List<string>();
         foreach (var ta in m_localizationSettings.Localizations) {
             var header = ta.text.Split('\n')[0].TrimEnd('\r').Split(',');
             for (int i = 1; i < header.Length; i++) if (!list.Contains(header[i].Trim())) list.Add(header[i].Trim());
