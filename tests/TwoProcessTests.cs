@@ -23,6 +23,15 @@ namespace Runeskald.Tests {
                 Process.BeginOutputReadLine();
             }
 
+            /// <summary>Waits until the output holds the text (a server listening, say).</summary>
+            internal Run WaitFor(string text) {
+                for (int i = 0; i < 600; i++) {
+                    lock (_output) if (_output.ToString().Contains(text)) return this;
+                    System.Threading.Thread.Sleep(50);
+                }
+                throw new TimeoutException("no '" + text + "' from the example");
+            }
+
             /// <summary>Types the lines, ends the input and waits for the process to leave.</summary>
             internal string Finish(params string[] lines) {
                 foreach (var line in lines) Process.StandardInput.WriteLine(line);
@@ -47,7 +56,7 @@ namespace Runeskald.Tests {
         public void AnAdminClientGetsTheServersConfigEditsItAndUsesChannelsAndServerCommands() {
             int port = FreePort();
             string serverDir = Folder("server"), clientDir = Folder("client");
-            var server = new Run("server --port " + port + " --admin 127.0.0.1 --dir \"" + serverDir + "\"");
+            var server = new Run("server --port " + port + " --admin 127.0.0.1 --dir \"" + serverDir + "\"").WaitFor("Server listening");
             try {
                 var client = new Run("client --port " + port + " --name Ada --dir \"" + clientDir + "\"").Finish(
                     "!wait 4", "demo_hello", "demo_greeting Hi there", "!wait 2", "demo_hello", "demo_ping ho", "demo_count", "!wait 2");
@@ -69,7 +78,7 @@ namespace Runeskald.Tests {
         [Fact]
         public void AClientWithoutARequiredModIsRefusedWithTheReasonAndANonAdminCannotEdit() {
             int port = FreePort();
-            var server = new Run("server --port " + port + " --dir \"" + Folder("server") + "\"");
+            var server = new Run("server --port " + port + " --dir \"" + Folder("server") + "\"").WaitFor("Server listening");
             try {
                 var refused = new Run("client --port " + port + " --no-demo --dir \"" + Folder("bare") + "\"").Finish("!wait 4");
                 Assert.Contains("RuneDemo 1.0.0 is required by the server but is not installed.", refused);

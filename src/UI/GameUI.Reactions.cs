@@ -150,6 +150,7 @@ public static partial class GameUI
         InitEscape();
         // Escape handling is set up before the main menu patches.
         InitMenu();
+        ModKeyHints.Init();
     }
 
     // FejdStartup is the main menu; once its GUI is set up, its controls can
@@ -178,6 +179,8 @@ public static partial class GameUI
         };
 
         Patches.Apply(log, specs, null);
+        // The menu buttons check that these patches are live.
+        MainMenu.Init();
     }
 
     /// <summary>

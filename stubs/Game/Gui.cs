@@ -142,7 +142,15 @@ public class KeyHints : MonoBehaviour {
         return go.GetComponent<T>();
     }
 
-    public void UpdateHints() { }
+    private void Update() { UpdateHints(); }
+
+    /// <summary>The build group shows while a piece is chosen, the combat group otherwise.</summary>
+    public void UpdateHints() {
+        var player = Player.m_localPlayer;
+        bool building = player != null && player.GetSelectedPiece() != null;
+        m_buildHints.SetActive(building);
+        m_combatHints.SetActive(player != null && !building);
+    }
 }
 
 /// <summary>A hint group's keyboard and gamepad sides, with the layouts the game switches between.</summary>
