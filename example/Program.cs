@@ -65,6 +65,7 @@ namespace RuneskaldExample {
                 UnityEngine.Object.DestroyImmediate(FejdStartup.instance.gameObject);
             }
             var world = World.Load();
+            StandInLoop.Frame();
 
             new Thread(() => {
                 string line;
