@@ -129,5 +129,25 @@ namespace Runeskald.Tests {
             Assert.Contains("already used by b.mod", SkillIds.Problem(5000, new[] { 1 }, new Dictionary<int, string> { { 5000, "b.mod" } }));
             Assert.Null(SkillIds.Problem(5000, new[] { 1 }, null));
         }
+
+        [Fact]
+        public void APeerIsGatedUntilAcceptedOnlyOnAServer() {
+            Assert.False(PeerGate.Allowed(true, false, false, false));
+            Assert.True(PeerGate.Allowed(true, false, false, true));
+            Assert.True(PeerGate.Allowed(true, false, true, false));
+            Assert.True(PeerGate.Allowed(false, true, false, false));
+        }
+
+        [Fact]
+        public void StoreIdsKeysValuesAndItemKeysAreChecked() {
+            Assert.Null(StateLimits.StoreIdProblem("a.mod_1-x"));
+            Assert.Contains("character", StateLimits.StoreIdProblem("a/mod"));
+            Assert.Contains("reserved", StateLimits.KeyProblem("\u0001x"));
+            Assert.Contains("Unicode", StateLimits.KeyProblem("\ud800"));
+            Assert.Equal(StateResult.Refused, StateLimits.ValueCheck("\udc00", out _));
+            Assert.Equal(StateResult.TooLarge, StateLimits.ValueCheck(new string('é', StateLimits.MaxValueBytes / 2 + 1), out _));
+            Assert.Contains("'/'", ItemKeyRules.CheckModId("a/b"));
+            Assert.Equal(new[] { "k" }, ItemKeyRules.Keys("a", new Dictionary<string, string> { { "a/k", "1" }, { "ab/k", "2" } }));
+        }
     }
 }
