@@ -1,7 +1,7 @@
 /*
  * Boots the plugin. Awake stores the instance and starts logging, then starts each module in a
  * fixed order. Each module runs inside its own guard, so an exception is logged and the next
- * module still starts, and the patch report is logged last. Update polls three modules every
+ * module still starts, and the patch report is logged last. Update polls four modules every
  * frame.
  */
 using System;
@@ -69,10 +69,11 @@ namespace Runeskald {
         }
 
         private void Update() {
-            // Per-frame polls of the network, the config sync and the hotkeys.
+            // Per-frame polls of the network, the config sync, the hotkeys and the translations.
             RuneNet.Tick();
             ConfigSync.Tick();
             Hotkeys.Tick();
+            Translations.Tick();
         }
     }
 }

@@ -60,6 +60,27 @@ namespace Runeskald.Tests {
         }
 
         [Fact]
+        public void RuneskaldRereadsThePlayersTranslationsAndListsAPrefabsAssets() {
+            using (Host.World()) {
+                Directory.CreateDirectory(Translations.PlayersFolder);
+                var file = Path.Combine(Translations.PlayersFolder, "English.json");
+                File.WriteAllText(file, "{ \"item_resin\": \"Sap\" }");
+                Typed("runeskald translations reload");
+                Assert.Equal("Sap", global::Localization.instance.Localize("$item_resin"));
+                File.WriteAllText(file, "{ \"item_resin\": \"Pitch\" }");
+                Assert.Contains("No problems.", Typed("runeskald translations reload"));
+                Assert.Equal("Pitch", global::Localization.instance.Localize("$item_resin"));
+                File.Delete(file);
+                Typed("runeskald translations reload");
+
+                var icon = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
+                icon.name = "resin_icon";
+                ZNetScene.instance.GetPrefab("Resin").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons = new[] { icon };
+                Assert.Contains("icon 'resin_icon': rs~Resin#0", Typed("runeskald assets Resin"));
+            }
+        }
+
+        [Fact]
         public void MapPinsAreAddedOnceTheMapHasLoaded() {
             Host.Boot();
             Assert.Null(MapPins.Add(Vector3.zero, "too early"));

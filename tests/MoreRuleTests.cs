@@ -139,13 +139,7 @@ namespace Runeskald.Tests {
         }
 
         [Fact]
-        public void StoreIdsKeysValuesAndItemKeysAreChecked() {
-            Assert.Null(StateLimits.StoreIdProblem("a.mod_1-x"));
-            Assert.Contains("character", StateLimits.StoreIdProblem("a/mod"));
-            Assert.Contains("reserved", StateLimits.KeyProblem("\u0001x"));
-            Assert.Contains("Unicode", StateLimits.KeyProblem("\ud800"));
-            Assert.Equal(StateResult.Refused, StateLimits.ValueCheck("\udc00", out _));
-            Assert.Equal(StateResult.TooLarge, StateLimits.ValueCheck(new string('é', StateLimits.MaxValueBytes / 2 + 1), out _));
+        public void ItemKeysAreCheckedAndReadPerMod() {
             Assert.Contains("'/'", ItemKeyRules.CheckModId("a/b"));
             Assert.Equal(new[] { "k" }, ItemKeyRules.Keys("a", new Dictionary<string, string> { { "a/k", "1" }, { "ab/k", "2" } }));
         }

@@ -72,12 +72,21 @@ namespace Runeskald.Tests {
             }
         }
 
+        private static void Pad(string button) {
+            ZInput.StandInPress(button);
+            StandInLoop.Frame();
+            ZInput.StandInRelease(button);
+            StandInLoop.Frame();
+        }
+
         [Fact]
-        public void AHotkeyFiresOnItsShortcutButNotWhileTyping() {
+        public void AHotkeyFiresOnItsShortcutOrGamepadChordButNotWhileTyping() {
             Host.Boot();
-            var entry = Config().Bind("Keys", "Carve", new KeyboardShortcut(KeyCode.F7));
+            var config = Config();
+            var entry = config.Bind("Keys", "Carve", new KeyboardShortcut(KeyCode.F7));
+            var chord = config.Bind("Keys", "CarvePad", GamepadChord.Parse("JoyLTrigger + JoyButtonA"));
             int fired = 0;
-            Hotkeys.Add(entry, () => fired++);
+            Hotkeys.Add(entry, () => fired++, new HotkeyOptions { Gamepad = chord });
             using (Host.World()) {
                 Press(KeyCode.F7);
                 Assert.Equal(1, fired);
@@ -90,6 +99,15 @@ namespace Runeskald.Tests {
                 Assert.Equal(1, fired);
                 Press(KeyCode.LeftControl, KeyCode.G);
                 Assert.Equal(2, fired);
+                ZInput.StandInGamepad = true;
+                Pad("JoyButtonA");
+                Assert.Equal(2, fired);
+                ZInput.StandInPress("JoyLTrigger");
+                StandInLoop.Frame();
+                Pad("JoyButtonA");
+                ZInput.StandInRelease("JoyLTrigger");
+                ZInput.StandInGamepad = false;
+                Assert.Equal(3, fired);
             }
         }
 

@@ -3,10 +3,12 @@
  * and the announced mods with registry counts; Init must run before the command exists.
  */
 using System;
+using Runeskald.Assets;
 using Runeskald.Commands;
 using Runeskald.Compat;
 using Runeskald.Content;
 using Runeskald.Input;
+using Runeskald.Localization;
 using Runeskald.Sync;
 
 namespace Runeskald.Core {
@@ -16,13 +18,15 @@ namespace Runeskald.Core {
                 Name = "runeskald",
                 Description = "Runeskald status: session, modules and registered content",
                 Run = Run,
-                Options = () => new System.Collections.Generic.List<string> { "modules", "mods" }
+                Options = () => new System.Collections.Generic.List<string> { "modules", "mods", "translations", "assets" }
             });
         }
 
         /// <summary>
         /// With no argument every section is printed; "modules" or "mods" limits the output to that
-        /// section, and any other argument prints only the header line.
+        /// section; "translations [reload]" lists the translations (reading the players' folder
+        /// again first), "assets &lt;prefab&gt;" what a prefab holds; any other argument prints only
+        /// the header line.
         /// </summary>
         private static void Run(CommandContext c) {
             var arg = c.Arg(0, "");
@@ -43,6 +47,11 @@ namespace Runeskald.Core {
                     c.Reply("Server has Runeskald: " + ModCompat.ServerHas("dalsalix.runeskald"));
                 c.Reply("Synced mod configs: " + ConfigSync.Count + ", hotkeys: " + Hotkeys.Count + ", commands: " + ModCommands.Count + ", custom skills: " + CustomSkills.Count);
             }
+            if (arg == "translations")
+                Translations.Command(c.Arg(1) == "reload", c.Reply);
+            if (arg == "assets")
+                foreach (var line in GameAssets.Describe(c.Arg(1)))
+                    c.Reply(line);
         }
     }
 }

@@ -1,8 +1,8 @@
 /*
  * Stand-in for the game's input layer (ZInput): not the real game, only the members Runeskald
  * calls. Keys are read from the UnityEngine.Input stand-in; gamepad buttons are named buttons
- * the host presses with StandInPress / StandInRelease. InternalUpdate (run by the frame's game
- * objects, the title menu or the world) starts a new frame of button states.
+ * the host presses with StandInPress / StandInRelease; as keys do, a button pressed or released
+ * counts as down or up until the end of the next frame.
  */
 using System;
 using System.Collections.Generic;
@@ -27,9 +27,8 @@ public class ZInput {
     }
 
     private static readonly HashSet<string> Held = new HashSet<string>(StringComparer.Ordinal);
-    private static readonly HashSet<string> Down = new HashSet<string>(StringComparer.Ordinal);
-    private static readonly HashSet<string> Up = new HashSet<string>(StringComparer.Ordinal);
-    private static int _frame = -1;
+    private static readonly Dictionary<string, int> Down = new Dictionary<string, int>(StringComparer.Ordinal);
+    private static readonly Dictionary<string, int> Up = new Dictionary<string, int>(StringComparer.Ordinal);
     private readonly Dictionary<string, ButtonDef> _buttons = new Dictionary<string, ButtonDef>(StringComparer.Ordinal);
 
     public ZInput() {
@@ -40,18 +39,11 @@ public class ZInput {
     }
 
     public static bool StandInGamepad;
-    public static void StandInPress(string button) { Tick(); if (Held.Add(button)) Down.Add(button); }
-    public static void StandInRelease(string button) { Tick(); if (Held.Remove(button)) Up.Add(button); }
+    public static void StandInPress(string button) { if (Held.Add(button)) Down[button] = Time.frameCount + 1; }
+    public static void StandInRelease(string button) { if (Held.Remove(button)) Up[button] = Time.frameCount + 1; }
 
-    public void InternalUpdate(float dt) { Tick(); }
+    public void InternalUpdate(float dt) { }
     public void InternalUpdateFixed(float dt) { }
-
-    private static void Tick() {
-        if (_frame == Time.frameCount) return;
-        _frame = Time.frameCount;
-        Down.Clear();
-        Up.Clear();
-    }
 
     public ButtonDef GetButtonDef(string name) => name != null && _buttons.TryGetValue(name, out var b) ? b : null;
     public string GetBoundKeyString(string name, bool emptyIfNotBound = false) {
@@ -62,9 +54,9 @@ public class ZInput {
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
     public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
-    public static bool GetButton(string name) { Tick(); return Held.Contains(name); }
-    public static bool GetButtonDown(string name) { Tick(); return Down.Contains(name); }
-    public static bool GetButtonUp(string name) { Tick(); return Up.Contains(name); }
+    public static bool GetButton(string name) => Held.Contains(name);
+    public static bool GetButtonDown(string name) => Down.TryGetValue(name, out var f) && f >= Time.frameCount;
+    public static bool GetButtonUp(string name) => Up.TryGetValue(name, out var f) && f >= Time.frameCount;
     public static void ResetAllButtonStates() { Down.Clear(); Up.Clear(); }
     public static bool IsGamepadActive() => StandInGamepad;
     public static bool IsKeyCodeValid(KeyCode key) => key != KeyCode.None;
