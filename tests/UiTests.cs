@@ -152,6 +152,30 @@ namespace Runeskald.Tests {
                 Player.m_localPlayer.m_rightItem = null;
                 StandInLoop.Frame();
                 Assert.False(row.gameObject.activeSelf);
+
+                ModKeyHints.ForPiece("piece_workbench", HintLine.ForGameButton("Place the bench", "Attack"));
+                Player.m_localPlayer.m_selectedPiece = ZNetScene.instance.GetPrefab("piece_workbench").GetComponent<Piece>();
+                StandInLoop.Frame();
+                var build = bar.m_buildHints.GetComponent<UIInputHint>().m_mouseKeyboardHint.transform.Find("Runeskald: Place the bench");
+                Assert.Equal("attack", build.GetChild(1).GetComponentInChildren<TMPro.TMP_Text>().text);
+                Player.m_localPlayer.m_selectedPiece = null;
+            }
+        }
+
+        [Fact]
+        public void AWindowsControlsReachTheirCallbacksAndTheGamesFontsAreFound() {
+            using (Host.World()) {
+                var window = GameUI.CreateWindow("ControlWindow", new Vector2(300, 200));
+                var got = new System.Collections.Generic.List<string>();
+                GameUI.CreateSlider(window, 0f, 10f, 2f, v => got.Add("slider " + v)).value = 5f;
+                GameUI.CreateToggle(window, false, v => got.Add("toggle " + v)).isOn = true;
+                GameUI.CreateDropdown(window, new[] { "Iron", "Bronze" }, 0, i => got.Add("dropdown " + i)).value = 1;
+                var field = GameUI.CreateInputField(window, "Ash", v => got.Add("field " + v));
+                field.text = "Oak";
+                field.onEndEdit.Invoke(field.text);
+                Assert.Equal(new[] { "slider 5", "toggle True", "dropdown 1", "field Oak" }, got);
+                Assert.Equal("Norsebold", GameUI.Font(GameFont.Norse).name);
+                Assert.Equal("AveriaSansLibre-Regular", GameUI.Font(GameFont.Averia).name);
             }
         }
 

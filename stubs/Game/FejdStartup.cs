@@ -26,6 +26,7 @@ public class FejdStartup : MonoBehaviour {
     private void Awake() {
         instance = this;
         if (m_connectionFailedError == null) m_connectionFailedError = new GameObject("ConnectionFailedError").AddComponent<TextMeshProUGUI>();
+        m_connectionFailedError.font = StandInFonts.Averia;
     }
 
     private void Start() { SetupGui(); }
@@ -38,7 +39,9 @@ public class FejdStartup : MonoBehaviour {
         for (int i = 0; i < names.Length; i++) {
             m_menuButtons[i] = Part<Button>(m_menuList, names[i]);
             ((RectTransform)m_menuButtons[i].transform).sizeDelta = new Vector2(200f, 40f);
-            Part<TextMeshProUGUI>(m_menuButtons[i].gameObject, "Text").text = names[i];
+            var label = Part<TextMeshProUGUI>(m_menuButtons[i].gameObject, "Text");
+            label.text = names[i];
+            label.font = StandInFonts.Norse;
         }
         m_startGamePanel = new GameObject("StartGame", typeof(RectTransform));
         m_startGamePanel.transform.SetParent(transform, false);
@@ -47,12 +50,18 @@ public class FejdStartup : MonoBehaviour {
         Part<Image>(m_startGamePanel, "Bkg").sprite = wood;
         m_newWorldName = Part<TMP_InputField>(m_startGamePanel, "WorldName");
         m_patchLogScroll = Part<Scrollbar>(gameObject, "PatchLogScroll");
-        m_settingsPrefab = new GameObject("Settings", typeof(RectTransform));
-        Part<Slider>(m_settingsPrefab, "MouseSensitivity");
-        Part<TMP_Dropdown>(m_settingsPrefab, "Glyphs");
-        Part<TextMeshProUGUI>(Part<Button>(m_settingsPrefab, "ResetControls").gameObject, "Text");
-        Part<Toggle>(m_settingsPrefab, "InvertMouse");
-        Part<Scrollbar>(m_settingsPrefab, "Scrollbar");
+        m_settingsPrefab = StandInSettings();
+    }
+
+    /// <summary>The settings prefab with its widgets, which the title menu and the game menu both hold.</summary>
+    internal static GameObject StandInSettings() {
+        var settings = new GameObject("Settings", typeof(RectTransform));
+        Part<Slider>(settings, "MouseSensitivity");
+        Part<TMP_Dropdown>(settings, "Glyphs");
+        Part<TextMeshProUGUI>(Part<Button>(settings, "ResetControls").gameObject, "Text");
+        Part<Toggle>(settings, "InvertMouse");
+        Part<Scrollbar>(settings, "Scrollbar");
+        return settings;
     }
 
     private static T Part<T>(GameObject parent, string name) where T : Component {

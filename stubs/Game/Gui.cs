@@ -6,7 +6,8 @@
  * game's UI code copies (the player panel with its background, an item slot, a tooltip, the craft
  * button, the PvP toggle, the recipe scrollbar); KeyHints.Awake builds its two hint groups (a
  * keyboard and a gamepad side each) and one keyboard and one gamepad row; ZInput reads keys from
- * the Input stand-in.
+ * the Input stand-in. StandInFonts holds the game's two font faces as blank placeholder assets
+ * under the game's names; the screens' texts use them, so they are loaded with the first screen.
  */
 using System;
 using System.Collections.Generic;
@@ -15,6 +16,11 @@ using UnityEngine;
 using UnityEngine.UI;
 
 public class Container : MonoBehaviour { }
+
+public static class StandInFonts {
+    public static readonly TMP_FontAsset Norse = new TMP_FontAsset { name = "Norsebold" };
+    public static readonly TMP_FontAsset Averia = new TMP_FontAsset { name = "AveriaSansLibre-Regular" };
+}
 
 public class GuiBar : MonoBehaviour {
     public void SetValue(float value) { m_value = value; }
@@ -63,6 +69,7 @@ public class InventoryGui : MonoBehaviour {
         bkg.transform.SetParent(panel.transform, false);
         var text = new GameObject("Title", typeof(RectTransform), typeof(TextMeshProUGUI));
         text.transform.SetParent(panel.transform, false);
+        text.GetComponent<TextMeshProUGUI>().font = StandInFonts.Norse;
         var grid = new GameObject("PlayerGrid", typeof(RectTransform), typeof(InventoryGrid));
         grid.transform.SetParent(panel.transform, false);
         m_playerGrid = grid.GetComponent<InventoryGrid>();
@@ -73,6 +80,7 @@ public class InventoryGui : MonoBehaviour {
         element.m_icon = Part<Image>(slot, "icon");
         element.m_amount = Part<TextMeshProUGUI>(slot, "amount");
         element.m_quality = Part<TextMeshProUGUI>(slot, "quality");
+        element.m_amount.font = element.m_quality.font = StandInFonts.Averia;
         element.m_durability = Part<GuiBar>(slot, "durability");
         element.m_equiped = Part<Image>(slot, "equiped");
         element.m_queued = Part<Image>(slot, "queued");

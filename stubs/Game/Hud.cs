@@ -1,8 +1,9 @@
 /*
  * Stand-in for the game's screens that Runeskald asks about or writes to: MessageHud (messages on
  * the player's screen, kept in a list and written to standard output), Menu (the game menu, which
- * Escape opens and closes) and TextInput (whether they stand in front of the world). Not the real
- * game; the host may set their flags.
+ * Escape opens and closes, holding the settings prefab) and TextInput (the text dialog, with its
+ * input field); the flags tell whether they stand in front of the world. Not the real game; the
+ * host may set their flags.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -41,7 +42,12 @@ public class Menu : MonoBehaviour {
     public bool m_visible;
     public GameObject m_settingsPrefab;
 
-    private void Awake() { instance = this; }
+    private void Awake() {
+        instance = this;
+        m_settingsPrefab = FejdStartup.StandInSettings();
+        m_settingsPrefab.transform.SetParent(transform, false);
+        m_settingsPrefab.SetActive(false);
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() { return instance != null && instance.m_visible; }
@@ -61,7 +67,13 @@ public class TextInput : MonoBehaviour {
     public bool m_visible;
     public TMPro.TMP_InputField m_inputField;
 
-    private void Awake() { instance = this; }
+    /// <summary>The dialog's own input field, as the game's has.</summary>
+    private void Awake() {
+        instance = this;
+        var field = new GameObject("InputField", typeof(RectTransform), typeof(TMPro.TMP_InputField));
+        field.transform.SetParent(transform, false);
+        m_inputField = field.GetComponent<TMPro.TMP_InputField>();
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() { return instance != null && instance.m_visible; }

@@ -2,8 +2,9 @@
  * Stand-in for the game's Localization: not the real game, only the members Runeskald calls. The
  * settings hold the game's text files (CSV: "key,English,German,..." then one word a row, cells
  * without quotes); SetupLanguage reads the chosen column, English first, into m_translations,
- * and Localize replaces "$word" tokens from that table (a component keeps the text it was first
- * localized from until RemoveTextFromCache).
+ * and Localize replaces "$word" tokens from that table, and a "$KEY_<button>" token with the key
+ * bound to that button (a component keeps the text it was first localized from until
+ * RemoveTextFromCache).
  */
 using System;
 using System.Collections.Generic;
@@ -97,7 +98,8 @@ public class Localization {
             int end = i + 1;
             while (end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '_')) end++;
             string word = text.Substring(i + 1, end - i - 1);
-            sb.Append(m_translations.TryGetValue(word, out var t) ? t : "[" + word + "]");
+            if (word.StartsWith("KEY_", StringComparison.Ordinal)) sb.Append(ZInput.instance.GetBoundKeyString(word.Substring(4)));
+            else sb.Append(m_translations.TryGetValue(word, out var t) ? t : "[" + word + "]");
             i = end - 1;
         }
         return m_cache.Texts[text] = sb.ToString();
