@@ -33,6 +33,11 @@ namespace Runeskald.Tests {
             Assert.False(Patches.IsActive("TestMissing"));
             Assert.Equal(1, Target.Plain());
             Assert.Contains("TestMissing", Patches.Report());
+            // A game type that was not found leaves the target null: the module is turned off, not crashed.
+            Assert.False(Patches.Apply("TestNullType", new List<PatchSpec> {
+                PatchSpec.Of(null, "Plain", null, PatchKind.Postfix, typeof(PatchTests), "PlainPostfix")
+            }));
+            Assert.False(Patches.IsActive("TestNullType"));
         }
     }
 }

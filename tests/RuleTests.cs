@@ -109,5 +109,12 @@ namespace Runeskald.Tests {
             Assert.False(StandInRules.TryRead("Sword#x", out _));
             Assert.False(StandInRules.IsStandIn("Sword"));
         }
+
+        [Fact]
+        public void AReportLosesAnAddressThatEndsASentenceButKeepsAVersion() {
+            var scrubber = new ReportScrubber();
+            Assert.Equal("Joined <ip>. Game 1.2.3.4.5 on <ip>",
+                scrubber.Clean("Joined 192.168.1.20. Game 1.2.3.4.5 on 10.0.0.7:2456"));
+        }
     }
 }

@@ -150,7 +150,7 @@ namespace Runeskald.Content {
             if (!List.Contains(itemPrefab)) {
                 // If Prefabs.Register refuses the prefab, nothing is listed and any recipe passed
                 // with it is ignored.
-                if (!Prefabs.Register(itemPrefab)) return false;
+                if (!Prefabs.Register(itemPrefab, System.Reflection.Assembly.GetCallingAssembly())) return false;
                 List.Add(itemPrefab);
             }
             if (recipe != null) {

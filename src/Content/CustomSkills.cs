@@ -296,7 +296,7 @@ namespace Runeskald.Content
                 object skill = _getSkill.Invoke(skills, new object[] { e.Type });
                 ((Skills.Skill)skill).m_level = UnityEngine.Mathf.Clamp(((Skills.Skill)skill).m_level + value, 0f, 100f);
                 // The "0.#" format prints 40 as "40" and 42.5 as "42.5".
-                string changed = "Skill " + (e.Def.Name ?? e.Def.Identifier) + " is now " + ((Skills.Skill)skill).m_level.ToString("0.#");
+                string changed = "Skill " + (string.IsNullOrEmpty(e.Def.Name) ? e.Def.Identifier : e.Def.Name) + " is now " + ((Skills.Skill)skill).m_level.ToString("0.#");
                 if (Console.instance != null)
                 {
                     Console.instance.Print(changed);
@@ -334,7 +334,7 @@ namespace Runeskald.Content
             __instance.ResetSkill(match.Type);
             if (Console.instance != null)
             {
-                Console.instance.Print("Skill " + (match.Def.Name ?? match.Def.Identifier) + " reset");
+                Console.instance.Print("Skill " + (string.IsNullOrEmpty(match.Def.Name) ? match.Def.Identifier : match.Def.Name) + " reset");
             }
             return false;
         }

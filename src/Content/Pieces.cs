@@ -57,7 +57,7 @@ namespace Runeskald.Content
 
             // Register refuses a name that another prefab already holds, and then the piece is not
             // kept either.
-            if (!Prefabs.Register(piecePrefab))
+            if (!Prefabs.Register(piecePrefab, System.Reflection.Assembly.GetCallingAssembly()))
             {
                 return false;
             }

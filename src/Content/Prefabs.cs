@@ -183,12 +183,13 @@ namespace Runeskald.Content
         /// <summary>
         /// Registers a custom prefab under its name for the current and future
         /// scenes; refused when the name is already taken. With a scene live
-        /// it is added to that scene at once.
+        /// it is added to that scene at once. The framework's own lists pass the mod that called them.
         /// </summary>
-        public static bool Register(GameObject prefab)
+        public static bool Register(GameObject prefab, System.Reflection.Assembly mod = null)
         {
             if (prefab == null) throw new ArgumentNullException("prefab");
-            string owner = System.Reflection.Assembly.GetCallingAssembly().GetName().Name;
+            mod = mod ?? System.Reflection.Assembly.GetCallingAssembly();
+            string owner = mod.GetName().Name;
             GameObject held;
             if (Registered.TryGetValue(prefab.name, out held))
             {
@@ -216,7 +217,7 @@ namespace Runeskald.Content
             // Recorded even without a live scene, so InjectBeforeAwake adds it to the next scene.
             Registered[prefab.name] = prefab;
             Owners[prefab.name] = owner;
-            Runeskald.Assets.GameAssets.FillRegistered(prefab, System.Reflection.Assembly.GetCallingAssembly());
+            Runeskald.Assets.GameAssets.FillRegistered(prefab, mod);
             if (ZNetScene.instance != null)
             {
                 AddToScene(ZNetScene.instance, prefab);

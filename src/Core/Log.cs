@@ -88,7 +88,7 @@ namespace Runeskald.Core {
         public string Describe() {
             // Example: target ObjectDB, method CopyOtherDB and args [ObjectDB] give
             // "ObjectDB.CopyOtherDB(ObjectDB)"; null Args omits the parentheses.
-            return Target.Name + "." + Method + (Args == null ? "" : "(" + string.Join(",", Array.ConvertAll(Args, a => a.Name)) + ")");
+            return (Target == null ? "?" : Target.Name) + "." + Method + (Args == null ? "" : "(" + string.Join(",", Array.ConvertAll(Args, a => a.Name)) + ")");
         }
     }
 

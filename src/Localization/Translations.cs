@@ -370,7 +370,7 @@ namespace Runeskald.Localization
                 // A sheet entry names its language; otherwise the language from the file's folder,
                 // file name or resource name is used.
                 string lang = entry.Language ?? language;
-                if (entry.Key == BaseLanguageKey)
+                if (entry.Key == BaseLanguageKey || string.IsNullOrEmpty(entry.Key) || string.IsNullOrEmpty(lang))
                     continue;
                 // An entry "language_<lang>" with a valid name makes lang a new language, with the
                 // entry's text as its display name. E.g. Runic.yaml with "language_runic: Runic"

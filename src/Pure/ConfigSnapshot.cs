@@ -157,12 +157,12 @@ namespace Runeskald.Pure
                 {
                     modGuid = HelloCodec.ReadString(r);
                     value = ReadValue(r);
-                    if (r.BaseStream.Position != r.BaseStream.Length) { error = "trailing bytes"; return false; }
+                    if (r.BaseStream.Position != r.BaseStream.Length) { modGuid = null; value = null; error = "trailing bytes"; return false; }
                     return true;
     }
     }
-            catch (EndOfStreamException) { error = "edit is truncated"; return false; }
-            catch (ArgumentException e) { error = e.Message; return false; }
+            catch (EndOfStreamException) { modGuid = null; value = null; error = "edit is truncated"; return false; }
+            catch (ArgumentException e) { modGuid = null; value = null; error = e.Message; return false; }
     }
 
         /// <summary>

@@ -90,7 +90,8 @@ internal sealed class ReportDocument
             head.Append(first).Append('\n');
             kept = 1;
         }
-        head.Append("... cut: ").Append(lines.Length - kept).Append(" more lines\n");
+        // A closing line break leaves an empty last element, which is no line of its own.
+        head.Append("... cut: ").Append(lines.Length - kept - (text.EndsWith("\n", StringComparison.Ordinal) ? 1 : 0)).Append(" more lines\n");
         // Fitted to maxBytes once more, for a maxBytes so small that the 48 bytes set aside for
         // the cut line were not there.
         return Utf8.Cut(head.ToString(), maxBytes);

@@ -142,7 +142,7 @@ internal sealed class ReportScrubber
     private static readonly Regex HomePath =
         new Regex(@"/(?:home|Users|root)/\S*", RegexOptions.CultureInvariant);
     private static readonly Regex IPv4 =
-        new Regex(@"(?<![\w.])(\d{1,3})\.(\d{1,3})\.(\d{1,3})\.(\d{1,3})(?::\d{1,5})?(?![\w.])", RegexOptions.CultureInvariant);
+        new Regex(@"(?<![\w.])(\d{1,3})\.(\d{1,3})\.(\d{1,3})\.(\d{1,3})(?::\d{1,5})?(?!\w|\.\w)", RegexOptions.CultureInvariant);
     private static readonly Regex IPv6 =
         new Regex(@"(?<![\w:])(?:[0-9A-Fa-f]{0,4}:){3,7}[0-9A-Fa-f]{0,4}(?![\w:])", RegexOptions.CultureInvariant);
 

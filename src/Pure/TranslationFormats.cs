@@ -67,7 +67,7 @@ namespace Runeskald.Pure
             // A null text is read as an empty sheet, which gives an empty file with no problem
             // recorded.
             text = text ?? "";
-            // Stays null until the first row that is not padding; that row is taken as the column
+            // Stays null until the first row that is not padding or a note; that row is taken as the column
             // names, and every later row is read against it.
             List<string> header = null;
             // Excel writes a ';' table in UTF-8 without the byte-order mark, and in a place
@@ -91,7 +91,7 @@ namespace Runeskald.Pure
                 if (row.Value.Count == 1 && row.Value[0].Trim().Length == 0)
                     continue;
 
-                if (header == null)
+                if (header == null && !row.Value[0].Trim().StartsWith("//", StringComparison.Ordinal))
                 {
                     // Column names are trimmed, so " en " in the header is the language "en"; a
                     // column whose name is empty is ignored below.

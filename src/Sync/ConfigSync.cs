@@ -179,7 +179,7 @@ namespace Runeskald.Sync {
     //Writing a file whose mod has the server's values in force: remembers that mod for the entries being written.
     private static void SavePrefix(ConfigFile __instance) {
       // Cleared first so a marker from an earlier save of another file does not carry over. The
-      // first mod found that uses this file and has server values is taken.
+      // first mod found that uses this file and has server values marks the save.
       _saving = null;
       foreach (var mc in Mods.Values)
         if (ReferenceEquals(mc.File, __instance) && mc.HasServerValues) { _saving = mc; return; }
@@ -205,7 +205,9 @@ namespace Runeskald.Sync {
       try {
         // If TextToSave throws, the error is logged and the entry keeps the text
         // GetSerializedValue produced.
-        __result = mc.TextToSave(__instance, __result);
+        // Every id joined to this file with server values is asked; each passes on entries not its own.
+        foreach (var m in Mods.Values)
+          if (ReferenceEquals(m.File, mc.File) && m.HasServerValues) __result = m.TextToSave(__instance, __result);
       } catch (Exception e) {
         Log.Error(mc.Id + ": could not keep the player's value of " + __instance.Definition + " in the file: " + e.Message);
       }
@@ -1031,8 +1033,9 @@ namespace Runeskald.Sync {
 
             // Unlocked entries, and entries the server sent nothing for (ServerValue null), stay
             // the player's own. Recording the new value in LocalValue keeps RestoreLocal and later
-            // saves from losing it. The lock entry and locked entries go on to be undone.
-            if (it.Entry != _lock && (!_serverLocked || it.ServerValue == null))
+            // saves from losing it. The lock entry, when the server sent one, and locked entries go
+            // on to be undone.
+            if (it.ServerValue == null || (it.Entry != _lock && !_serverLocked))
             {
                 // Not locked: the player's own value is kept.
                 if (it.HasLocal) it.LocalValue = it.Entry.BoxedValue;
