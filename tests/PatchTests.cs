@@ -36,7 +36,7 @@ namespace Runeskald.Tests {
             // A game type that was not found leaves the target null: the module is turned off, not crashed.
             Assert.False(Patches.Apply("TestNullType", new List<PatchSpec> {
                 PatchSpec.Of(null, "Plain", null, PatchKind.Postfix, typeof(PatchTests), "PlainPostfix")
-            }));
+            }, new List<MemberInfoCheck> { MemberInfoCheck.Field(null, "m_gone", out _) }));
             Assert.False(Patches.IsActive("TestNullType"));
         }
     }

@@ -187,7 +187,7 @@ namespace Runeskald.Core {
         /// </summary>
         internal static MemberInfoCheck Field(Type type, string name, out reflection.FieldInfo field) {
             field = HarmonyLib.AccessTools.Field(type, name);
-            return new MemberInfoCheck { Description = "field " + type.Name + "." + name, Found = field != null };
+            return new MemberInfoCheck { Description = "field " + (type == null ? "?" : type.Name) + "." + name, Found = field != null };
         }
 
         /// <summary>
@@ -200,7 +200,7 @@ namespace Runeskald.Core {
 
         internal static MemberInfoCheck Method(Type type, string name, Type[] args, out reflection.MethodInfo method) {
             method = HarmonyLib.AccessTools.Method(type, name, args);
-            return new MemberInfoCheck { Description = "method " + type.Name + "." + name, Found = method != null };
+            return new MemberInfoCheck { Description = "method " + (type == null ? "?" : type.Name) + "." + name, Found = method != null };
         }
     }
 }
