@@ -81,7 +81,7 @@ namespace Runeskald {
             // If the patches cannot be applied, the spawn handler is not hooked either, so none of
             // the three events ever fires.
             if (!Patches.Apply("Session", System.Linq.Enumerable.ToList(new[] {
-                PatchSpec.Of(typeof(ZNet), "Awake", null, PatchKind.Postfix, typeof(Session), "ZNetAwakePostfix", 800),
+                PatchSpec.Of(typeof(ZNet), "Awake", null, PatchKind.Postfix, typeof(Session), "ZNetAwakePostfix", Patches.FrameworkPriority),
                 PatchSpec.Of(typeof(ZNet), "OnDestroy", null, PatchKind.Postfix, typeof(Session), "ZNetDestroyPostfix", 0)
             }), null)) return;
             Game.m_playerInitialSpawn += OnPlayerInitialSpawn;

@@ -46,8 +46,7 @@ namespace Runeskald.Assets
                 var name = a.ToString();
                 // ShaderFromBundles searches the bundles by the last part of the name and accepts
                 // only a shader bearing the full name.
-                var found = LoadedByName(type, name) ?? Shader.Find(name) ?? ShaderFromBundles(name, mod);
-                return found;
+                return LoadedByName(type, name) ?? Shader.Find(name) ?? ShaderFromBundles(name, mod);
             }
 
             if (!terminal && !a.InPrefab)

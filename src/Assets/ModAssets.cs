@@ -142,7 +142,7 @@ namespace Runeskald.Assets
             }
 
             // A bundle with this name that Unity already holds but Runeskald did not load is used as it is.
-            string file = System.IO.Path.GetFileName(name);
+            string file = Path.GetFileName(name);
             foreach (AssetBundle b in AssetBundle.GetAllLoadedAssetBundles())
             {
                 if (b == null || !string.Equals(b.name, file, StringComparison.OrdinalIgnoreCase)) continue;

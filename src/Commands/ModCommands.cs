@@ -192,7 +192,7 @@ namespace Runeskald.Commands
             {
                 PatchSpec.Of(typeof(Terminal), "InitTerminal", Type.EmptyTypes,
                     PatchKind.Postfix, typeof(ModCommands), "InitTerminalPostfix",
-                    priority: 400)
+                    priority: Priority.Normal)
             };
 
             // Patches.Apply also receives the three member checks.

@@ -150,16 +150,16 @@ namespace Runeskald.Compat
                 PatchSpec.Of(typeof(ZNet), "RPC_PeerInfo",
                     new Type[] { typeof(ZRpc), typeof(ZPackage) },
                     PatchKind.Prefix, typeof(ModCompat), "PeerInfoPrefix",
-                    priority: 800),
+                    priority: Patches.FrameworkPriority),
 
                 PatchSpec.Of(typeof(FejdStartup), "ShowConnectError",
                     new Type[] { typeof(ZNet.ConnectionStatus) },
                     PatchKind.Postfix, typeof(ModCompat), "ShowConnectErrorPostfix",
-                    priority: 400),
+                    priority: Priority.Normal),
 
                 PatchSpec.Of(typeof(ZNet), "OnDestroy", null,
                     PatchKind.Postfix, typeof(ModCompat), "ResetSession",
-                    priority: 400),
+                    priority: Priority.Normal),
             };
 
             Patches.Apply("Compat", specs, members);

@@ -9,7 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
-using reflection = System.Reflection;
+using System.Reflection;
 using Runeskald.Core;
 using UnityEngine;
 
@@ -21,7 +21,7 @@ namespace Runeskald.Content {
         /// Filled by the member check in Init. Apply reaches it from the module's patches or from
         /// ApplyLive, and both of those require the module to be active.
         /// </summary>
-        static reflection.MethodInfo _updateRegisters;
+        static MethodInfo _updateRegisters;
         static bool _vanillaFired;
         /// <summary>
         /// Depth counter that is non-zero while VanillaReady handlers run, so registrations they
@@ -38,12 +38,12 @@ namespace Runeskald.Content {
         public static bool IsVanillaReady { get { return _vanillaFired; } }
 
         internal static void Init() {
-            var members = new System.Collections.Generic.List<MemberInfoCheck>();
+            var members = new List<MemberInfoCheck>();
             members.Add(MemberInfoCheck.Method(typeof(ObjectDB), "UpdateRegisters", Type.EmptyTypes, out _updateRegisters));
             // These members are checked, not patched: if either is missing, the whole module stays
             // off.
             members.Add(MemberInfoCheck.Field(typeof(ZNetScene), "m_namedPrefabs", out Prefabs.NamedPrefabsField));
-            Patches.Apply("Content", new System.Collections.Generic.List<PatchSpec> {
+            Patches.Apply("Content", new List<PatchSpec> {
                 PatchSpec.Of(typeof(ObjectDB), "Awake", null, PatchKind.Postfix, typeof(ContentModule), "ObjectDBPostfix"),
                 PatchSpec.Of(typeof(ObjectDB), "CopyOtherDB", new[] { typeof(ObjectDB) }, PatchKind.Postfix, typeof(ContentModule), "ObjectDBPostfix"),
                 // The mod's prefabs are added before ZNetScene.Awake indexes the prefabs.
@@ -117,7 +117,7 @@ namespace Runeskald.Content {
                 Conversions.InjectInto(ZNetScene.instance);
         }
 
-        internal static string Owner(reflection.Assembly a) {
+        internal static string Owner(Assembly a) {
             return a == null ? "unknown" : a.GetName().Name;
         }
     }
@@ -125,7 +125,7 @@ namespace Runeskald.Content {
     /// <summary>Which mod owns what: the plugin GUID behind an assembly.</summary>
     public static class ContentRegistry {
         /// <summary>The GUID of the plugin class in the assembly; its name when it holds none.</summary>
-        public static string OwnerGuid(reflection.Assembly a) {
+        public static string OwnerGuid(Assembly a) {
             if (a == null) return ContentModule.Owner(a);
             foreach (var type in a.GetTypes()) {
                 var plugin = (BepInEx.BepInPlugin)Attribute.GetCustomAttribute(type, typeof(BepInEx.BepInPlugin));
@@ -150,7 +150,7 @@ namespace Runeskald.Content {
             if (!List.Contains(itemPrefab)) {
                 // If Prefabs.Register refuses the prefab, nothing is listed and any recipe passed
                 // with it is ignored.
-                if (!Prefabs.Register(itemPrefab, System.Reflection.Assembly.GetCallingAssembly())) return false;
+                if (!Prefabs.Register(itemPrefab, Assembly.GetCallingAssembly())) return false;
                 List.Add(itemPrefab);
             }
             if (recipe != null) {

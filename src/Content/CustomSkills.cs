@@ -58,7 +58,7 @@ namespace Runeskald.Content
             if (def == null) throw new ArgumentNullException("def");
             if (string.IsNullOrEmpty(def.Identifier)) throw new ArgumentException("A skill needs an Identifier");
             // The calling mod's assembly name is kept as owner for error messages about clashes.
-            string owner = System.Reflection.Assembly.GetCallingAssembly().GetName().Name;
+            string owner = Assembly.GetCallingAssembly().GetName().Name;
             // Init failed or has not run, so the patches that make the game accept the skill are
             // not in place.
             if (!_active)
@@ -175,13 +175,13 @@ namespace Runeskald.Content
             List<PatchSpec> patches = new List<PatchSpec>
             {
                 PatchSpec.Of(typeof(Skills), "Awake", null, PatchKind.Postfix,
-                    typeof(CustomSkills), "SkillsAwakePostfix", 400),
+                    typeof(CustomSkills), "SkillsAwakePostfix", HarmonyLib.Priority.Normal),
                 PatchSpec.Of(typeof(Skills), "IsSkillValid", new[] { typeof(Skills.SkillType) },
-                    PatchKind.Prefix, typeof(CustomSkills), "IsSkillValidPrefix", 400),
+                    PatchKind.Prefix, typeof(CustomSkills), "IsSkillValidPrefix", HarmonyLib.Priority.Normal),
                 PatchSpec.Of(typeof(Skills), "CheatRaiseSkill", new[] { typeof(string), typeof(float), typeof(bool) },
-                    PatchKind.Prefix, typeof(CustomSkills), "CheatRaisePrefix", 400),
+                    PatchKind.Prefix, typeof(CustomSkills), "CheatRaisePrefix", HarmonyLib.Priority.Normal),
                 PatchSpec.Of(typeof(Skills), "CheatResetSkill", new[] { typeof(string) },
-                    PatchKind.Prefix, typeof(CustomSkills), "CheatResetPrefix", 400)
+                    PatchKind.Prefix, typeof(CustomSkills), "CheatResetPrefix", HarmonyLib.Priority.Normal)
             };
             // If any patch or member fails, _active stays false and Add then refuses every skill.
             _active = Patches.Apply("Skills", patches, members);
@@ -293,10 +293,10 @@ namespace Runeskald.Content
             {
                 // Skills.GetSkill is reached through the method found in Init, and its result is
                 // cast to Skills.Skill.
-                object skill = _getSkill.Invoke(skills, new object[] { e.Type });
-                ((Skills.Skill)skill).m_level = UnityEngine.Mathf.Clamp(((Skills.Skill)skill).m_level + value, 0f, 100f);
+                var skill = (Skills.Skill)_getSkill.Invoke(skills, new object[] { e.Type });
+                skill.m_level = UnityEngine.Mathf.Clamp(skill.m_level + value, 0f, 100f);
                 // The "0.#" format prints 40 as "40" and 42.5 as "42.5".
-                string changed = "Skill " + (string.IsNullOrEmpty(e.Def.Name) ? e.Def.Identifier : e.Def.Name) + " is now " + ((Skills.Skill)skill).m_level.ToString("0.#");
+                string changed = "Skill " + (string.IsNullOrEmpty(e.Def.Name) ? e.Def.Identifier : e.Def.Name) + " is now " + skill.m_level.ToString("0.#");
                 if (Console.instance != null)
                 {
                     Console.instance.Print(changed);

@@ -185,10 +185,10 @@ namespace Runeskald.Content
         /// scenes; refused when the name is already taken. With a scene live
         /// it is added to that scene at once. The framework's own lists pass the mod that called them.
         /// </summary>
-        public static bool Register(GameObject prefab, System.Reflection.Assembly mod = null)
+        public static bool Register(GameObject prefab, Assembly mod = null)
         {
             if (prefab == null) throw new ArgumentNullException("prefab");
-            mod = mod ?? System.Reflection.Assembly.GetCallingAssembly();
+            mod = mod ?? Assembly.GetCallingAssembly();
             string owner = mod.GetName().Name;
             GameObject held;
             if (Registered.TryGetValue(prefab.name, out held))

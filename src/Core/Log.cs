@@ -8,8 +8,8 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using BepInEx.Logging;
-using reflection = System.Reflection;
 
 namespace Runeskald.Core {
     internal static class Log {
@@ -74,10 +74,10 @@ namespace Runeskald.Core {
         /// 400 is Harmony's normal priority; among patches on the same method, higher values run
         /// earlier.
         /// </summary>
-        public int Priority = 400;
-        public reflection.MethodInfo Patch;
+        public int Priority = HarmonyLib.Priority.Normal;
+        public MethodInfo Patch;
 
-        internal static PatchSpec Of(Type target, string method, Type[] args, PatchKind kind, Type patchClass, string patchMethod, int priority = 400) {
+        internal static PatchSpec Of(Type target, string method, Type[] args, PatchKind kind, Type patchClass, string patchMethod, int priority = HarmonyLib.Priority.Normal) {
             var patch = HarmonyLib.AccessTools.Method(patchClass, patchMethod);
             // Fails when the spec is created if the patch method is absent from the given class,
             // so that mistake surfaces before any game method is looked up.
@@ -98,12 +98,12 @@ namespace Runeskald.Core {
             public bool Active;
             public int PatchCount;
             public HarmonyLib.Harmony Harmony;
-            public System.Collections.Generic.List<string> Missing = new System.Collections.Generic.List<string>();
+            public List<string> Missing = new List<string>();
         }
         /// <summary>
         /// Keyed by module name; calling Apply again with the same name replaces the earlier state.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, ModuleState> Modules = new System.Collections.Generic.Dictionary<string, ModuleState>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, ModuleState> Modules = new Dictionary<string, ModuleState>(StringComparer.Ordinal);
 
         /// <summary>The priority of the patches the framework's own modules depend on: they run before other mods' patches.</summary>
         internal const int FrameworkPriority = HarmonyLib.Priority.First;
@@ -113,7 +113,7 @@ namespace Runeskald.Core {
             return Modules.TryGetValue(module, out s) && s.Active;
         }
 
-        internal static bool Apply(string module, System.Collections.Generic.List<PatchSpec> specs, System.Collections.Generic.List<MemberInfoCheck> checks = null) {
+        internal static bool Apply(string module, List<PatchSpec> specs, List<MemberInfoCheck> checks = null) {
             // Each module gets its own Harmony id, so UnpatchSelf below removes only this module's
             // patches.
             var state = new ModuleState { Name = module, Harmony = new HarmonyLib.Harmony("dalsalix.runeskald." + module) };
@@ -122,16 +122,16 @@ namespace Runeskald.Core {
             // The first pass only resolves targets. Nothing is patched until every target and
             // member check is known to exist, so a module is either fully applied or not applied
             // at all.
-            var found = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<reflection.MethodBase, PatchSpec>>();
+            var found = new List<KeyValuePair<MethodBase, PatchSpec>>();
             foreach (var spec in specs) {
-                reflection.MethodBase target = null;
+                MethodBase target = null;
                 string extra = "";
                 // With null Args the method is matched by name alone, which throws
                 // AmbiguousMatchException once the type has overloads of that name.
                 try { target = spec.Target == null ? null : HarmonyLib.AccessTools.Method(spec.Target, spec.Method, spec.Args); }
-                catch (reflection.AmbiguousMatchException) { extra = " (now overloaded: give argument types)"; }
+                catch (AmbiguousMatchException) { extra = " (now overloaded: give argument types)"; }
                 if (target == null) { state.Missing.Add("method " + spec.Describe() + extra); continue; }
-                found.Add(new System.Collections.Generic.KeyValuePair<reflection.MethodBase, PatchSpec>(target, spec));
+                found.Add(new KeyValuePair<MethodBase, PatchSpec>(target, spec));
             }
             if (checks != null) {
                 foreach (var m in checks) if (!m.Found) state.Missing.Add(m.Description);
@@ -185,7 +185,7 @@ namespace Runeskald.Core {
         /// Returns the lookup through the out parameter even when it is null; Found records the
         /// result so that Patches.Apply turns the module off.
         /// </summary>
-        internal static MemberInfoCheck Field(Type type, string name, out reflection.FieldInfo field) {
+        internal static MemberInfoCheck Field(Type type, string name, out FieldInfo field) {
             field = HarmonyLib.AccessTools.Field(type, name);
             return new MemberInfoCheck { Description = "field " + (type == null ? "?" : type.Name) + "." + name, Found = field != null };
         }
@@ -198,7 +198,7 @@ namespace Runeskald.Core {
             return new MemberInfoCheck { Description = "module " + module, Found = Patches.IsActive(module) };
         }
 
-        internal static MemberInfoCheck Method(Type type, string name, Type[] args, out reflection.MethodInfo method) {
+        internal static MemberInfoCheck Method(Type type, string name, Type[] args, out MethodInfo method) {
             method = HarmonyLib.AccessTools.Method(type, name, args);
             return new MemberInfoCheck { Description = "method " + (type == null ? "?" : type.Name) + "." + name, Found = method != null };
         }

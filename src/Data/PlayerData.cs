@@ -39,8 +39,8 @@ public static class PlayerData {
     // Save is hooked as a prefix, so values set in a Saving handler are already in m_customData
     // when Save writes it.
     Patches.Apply("PlayerData", new List<PatchSpec> {
-      PatchSpec.Of(typeof(Player), "Load", new[] { typeof(ZPackage) }, PatchKind.Postfix, typeof(PlayerData), nameof(LoadPostfix), 400),
-      PatchSpec.Of(typeof(Player), "Save", new[] { typeof(ZPackage) }, PatchKind.Prefix, typeof(PlayerData), nameof(SavePrefix), 400),
+      PatchSpec.Of(typeof(Player), "Load", new[] { typeof(ZPackage) }, PatchKind.Postfix, typeof(PlayerData), nameof(LoadPostfix), HarmonyLib.Priority.Normal),
+      PatchSpec.Of(typeof(Player), "Save", new[] { typeof(ZPackage) }, PatchKind.Prefix, typeof(PlayerData), nameof(SavePrefix), HarmonyLib.Priority.Normal),
     }, null);
   }
 

@@ -89,7 +89,7 @@ namespace Runeskald.Localization
             var patches = new List<PatchSpec>
             {
                 PatchSpec.Of(typeof(global::Localization), "SetupLanguage", new[] { typeof(string) },
-                    PatchKind.Postfix, typeof(Translations), "SetupLanguagePostfix", 400),
+                    PatchKind.Postfix, typeof(Translations), "SetupLanguagePostfix", HarmonyLib.Priority.Normal),
             };
             // When Apply returns false nothing below runs: no players' files are read and no cache
             // method is looked up.

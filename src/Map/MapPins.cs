@@ -41,9 +41,9 @@ namespace Runeskald.Map
             _active = Patches.Apply("Map", new List<PatchSpec>
             {
                 PatchSpec.Of(typeof(Minimap), "LoadMapData", null,
-                    PatchKind.Postfix, typeof(MapPins), "LoadMapDataPostfix", priority: 400),
+                    PatchKind.Postfix, typeof(MapPins), "LoadMapDataPostfix", priority: HarmonyLib.Priority.Normal),
                 PatchSpec.Of(typeof(Minimap), "OnDestroy", null,
-                    PatchKind.Postfix, typeof(MapPins), "MinimapDestroyPostfix", priority: 400),
+                    PatchKind.Postfix, typeof(MapPins), "MinimapDestroyPostfix", priority: HarmonyLib.Priority.Normal),
             }, checks: new List<MemberInfoCheck>
             {
                 MemberInfoCheck.Field(typeof(Minimap), "m_hasGenerated", out _hasGenerated),

@@ -37,7 +37,7 @@ namespace Runeskald.Pure
         /// <summary>
         /// Writes no byte-order mark and throws on invalid text, which TextBytes turns into -1.
         /// </summary>
-        static readonly System.Text.UTF8Encoding Strict = new System.Text.UTF8Encoding(false, true);
+        static readonly UTF8Encoding Strict = new UTF8Encoding(false, true);
 
         public static string StoreIdProblem(string id)
         {

@@ -160,13 +160,13 @@ namespace Runeskald.Sync {
       });
       var specs = new List<PatchSpec> {
         PatchSpec.Of(typeof(ZNet), "RPC_PeerInfo", new[] { typeof(ZRpc), typeof(ZPackage) },
-          PatchKind.Postfix, typeof(ConfigSync), nameof(PeerInfoPostfix), 400),
+          PatchKind.Postfix, typeof(ConfigSync), nameof(PeerInfoPostfix), Priority.Normal),
         PatchSpec.Of(typeof(ZNet), "SendPeerInfo", new[] { typeof(ZRpc), typeof(string) },
-          PatchKind.Prefix, typeof(ConfigSync), nameof(SendPeerInfoPrefix), 400),
-        PatchSpec.Of(typeof(ZNet), "OnDestroy", null, PatchKind.Postfix, typeof(ConfigSync), nameof(OnSessionEnd), 400),
-        PatchSpec.Of(typeof(ConfigFile), "Save", Type.EmptyTypes, PatchKind.Prefix, typeof(ConfigSync), nameof(SavePrefix), 400),
-        PatchSpec.Of(typeof(ConfigFile), "Save", Type.EmptyTypes, PatchKind.Finalizer, typeof(ConfigSync), nameof(SaveFinalizer), 400),
-        PatchSpec.Of(typeof(ConfigEntryBase), "GetSerializedValue", Type.EmptyTypes, PatchKind.Postfix, typeof(ConfigSync), nameof(SerializedValuePostfix), 400)
+          PatchKind.Prefix, typeof(ConfigSync), nameof(SendPeerInfoPrefix), Priority.Normal),
+        PatchSpec.Of(typeof(ZNet), "OnDestroy", null, PatchKind.Postfix, typeof(ConfigSync), nameof(OnSessionEnd), Priority.Normal),
+        PatchSpec.Of(typeof(ConfigFile), "Save", Type.EmptyTypes, PatchKind.Prefix, typeof(ConfigSync), nameof(SavePrefix), Priority.Normal),
+        PatchSpec.Of(typeof(ConfigFile), "Save", Type.EmptyTypes, PatchKind.Finalizer, typeof(ConfigSync), nameof(SaveFinalizer), Priority.Normal),
+        PatchSpec.Of(typeof(ConfigEntryBase), "GetSerializedValue", Type.EmptyTypes, PatchKind.Postfix, typeof(ConfigSync), nameof(SerializedValuePostfix), Priority.Normal)
       };
       // If patching fails, the channels stay registered but the mod-list and disconnect handlers
       // are never subscribed.

@@ -134,7 +134,7 @@ public static partial class GameUI
     /// <summary>
     /// Kept across scenes by DontDestroyOnLoad; Canvas rebuilds it only if it has been destroyed.
     /// </summary>
-    private static UnityEngine.Canvas _canvas;
+    private static Canvas _canvas;
 
     /// <summary>
     /// Our own overlay canvas, above the game's windows, made once and kept
@@ -847,7 +847,7 @@ public static partial class GameUI
     /// The one place a copy of the game's controls is made, put under the
     /// given parent.
     /// </summary>
-    private static GameObject Control(UnityEngine.Component source, string builder, Transform parent)
+    private static GameObject Control(Component source, string builder, Transform parent)
     {
         if (!Available(builder))
         {

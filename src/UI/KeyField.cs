@@ -63,9 +63,9 @@ public sealed class KeyField : MonoBehaviour {
     // sees cleared buttons.
     Patches.Apply("KeyFields", new() {
       PatchSpec.Of(typeof(ZInput), "InternalUpdate", new[] { typeof(float) },
-          PatchKind.Postfix, typeof(KeyField), nameof(InputPostfix), 400),
+          PatchKind.Postfix, typeof(KeyField), nameof(InputPostfix), Priority.Normal),
       PatchSpec.Of(typeof(ZInput), "InternalUpdateFixed", new[] { typeof(float) },
-          PatchKind.Postfix, typeof(KeyField), nameof(InputPostfix), 400),
+          PatchKind.Postfix, typeof(KeyField), nameof(InputPostfix), Priority.Normal),
     }, null);
   }
 
@@ -239,7 +239,7 @@ public sealed class KeyField : MonoBehaviour {
       // Nothing, and the left mouse button, which stops listening.
       if (code == KeyCode.None || code == KeyCode.Mouse0) continue;
       // Joystick buttons are left out.
-      if ((int)code > 329 || _keys.Contains(code)) continue;
+      if (code > KeyCode.Mouse6 || _keys.Contains(code)) continue;
       // A code is kept only if the game accepts it and a test read doesn't throw; any exception
       // leaves that code out.
       try {

@@ -108,7 +108,7 @@ namespace Runeskald.UI
             _active = Runeskald.Core.Patches.Apply("KeyHints", new List<PatchSpec>
             {
                 PatchSpec.Of(typeof(KeyHints), "UpdateHints", Type.EmptyTypes,
-                    PatchKind.Postfix, typeof(ModKeyHints), "UpdatePostfix", 400),
+                    PatchKind.Postfix, typeof(ModKeyHints), "UpdatePostfix", HarmonyLib.Priority.Normal),
             }, null);
             if (!_active) return;
             Hotkeys.Changed += TextChanged;
@@ -125,7 +125,7 @@ namespace Runeskald.UI
         {
             if (string.IsNullOrEmpty(itemPrefab))
                 throw new ArgumentException("the prefab name of an item is needed", "itemPrefab");
-            return Add(HintKind.Item, itemPrefab, null, lines, System.Reflection.Assembly.GetCallingAssembly());
+            return Add(HintKind.Item, itemPrefab, null, lines, Assembly.GetCallingAssembly());
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -133,7 +133,7 @@ namespace Runeskald.UI
         {
             if (string.IsNullOrEmpty(piecePrefab))
                 throw new ArgumentException("the prefab name of a piece is needed", "piecePrefab");
-            return Add(HintKind.Piece, piecePrefab, null, lines, System.Reflection.Assembly.GetCallingAssembly());
+            return Add(HintKind.Piece, piecePrefab, null, lines, Assembly.GetCallingAssembly());
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -142,7 +142,7 @@ namespace Runeskald.UI
             if (condition == null) throw new ArgumentNullException("condition");
             // A condition hint gets an empty name, and Match gives it no name match because only
             // the Item and Piece kinds compare names.
-            return Add(HintKind.Condition, "", condition, lines, System.Reflection.Assembly.GetCallingAssembly());
+            return Add(HintKind.Condition, "", condition, lines, Assembly.GetCallingAssembly());
         }
 
         /// <summary>
@@ -150,7 +150,7 @@ namespace Runeskald.UI
         /// next bar update, not here. The returned KeyHint is the caller's handle.
         /// </summary>
         private static KeyHint Add(HintKind kind, string name, Func<bool> condition,
-            HintLine[] lines, System.Reflection.Assembly mod)
+            HintLine[] lines, Assembly mod)
         {
             var hint = new KeyHint(kind, name, condition, lines, mod, _sequence++);
             All.Add(hint);

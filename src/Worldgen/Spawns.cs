@@ -33,7 +33,7 @@ namespace Runeskald.Worldgen {
         internal static void Init() {
             Patches.Apply("Spawns", new List<PatchSpec> {
                 // Before SpawnSystem.Awake copies the spawns into its per-biome spawner lists.
-                PatchSpec.Of(typeof(SpawnSystem), "Awake", null, PatchKind.Prefix, typeof(Spawns), "SpawnSystemAwakePrefix", 400)
+                PatchSpec.Of(typeof(SpawnSystem), "Awake", null, PatchKind.Prefix, typeof(Spawns), "SpawnSystemAwakePrefix", HarmonyLib.Priority.Normal)
             }, null);
         }
 

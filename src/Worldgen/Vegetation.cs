@@ -25,7 +25,7 @@ namespace Runeskald.Worldgen {
         internal static void Init() {
             Patches.Apply("Vegetation", new List<PatchSpec> {
                 // Before vegetation placement reads the list.
-                PatchSpec.Of(typeof(ZoneSystem), "SetupLocations", null, PatchKind.Postfix, typeof(Vegetation), "SetupLocationsPostfix", 400)
+                PatchSpec.Of(typeof(ZoneSystem), "SetupLocations", null, PatchKind.Postfix, typeof(Vegetation), "SetupLocationsPostfix", HarmonyLib.Priority.Normal)
             }, null);
         }
 
