@@ -36,8 +36,8 @@ public static class InputState {
         if (selected != null) {
           var go = selected.currentSelectedGameObject;
           if (go != null) {
-            var tmp = go.GetComponent<global::TMPro.TMP_InputField>();
-            if (tmp != null && tmp.isFocused) return true;
+            var field = go.GetComponent<global::TMPro.TMP_InputField>();
+            if (field != null && field.isFocused) return true;
           }
         }
         return false;
